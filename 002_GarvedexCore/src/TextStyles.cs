@@ -1,0 +1,10 @@
+namespace Garvedex.Core;
+
+/// <summary>
+/// Any TextStyle not listed in HasPlate reports no plate.
+/// </summary>
+public static class TextStyles
+{
+    /// <summary>True for styles whose outline follows the text shape.</summary>
+    public static bool HasPlate(this TextStyle s) => s is TextStyle.Fried or TextStyle.Contour or TextStyle.EdgeFry or TextStyle.Guetx;
+}

@@ -429,7 +429,7 @@ public sealed class LicensingService
             return;
         }
 
-        this.LinkHandled?.Invoke(this.Activate(compact) ? LinkActivation.Done : LinkActivation.Invalid);
+        this.LinkHandled?.Invoke(this.Activate(compact) ? LinkActivation.Activated : LinkActivation.Rejected);
     }
 
     private License? Parse(string text)

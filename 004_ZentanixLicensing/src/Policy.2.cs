@@ -6,4 +6,4 @@ namespace Zentanix.Licensing;
 public enum LicenseIssue { None, Expired, Revoked, OtherApp, Unverified }
 
 /// <summary>Where an account stands.</summary>
-public enum AccessKind { Beta, Licensed, EarlyAdopter, Notice, Trial, Free }
+public enum AccessKind { Beta, Licensed, EarlyAdopter, Notice, Trial, Free, Expired }

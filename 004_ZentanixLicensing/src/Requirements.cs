@@ -6,7 +6,7 @@ namespace Zentanix.Licensing;
 /// </summary>
 public sealed record Access(AccessKind Kind, long? Until = null, License? License = null)
 {
-    public bool IsPro => Kind != AccessKind.Free;
+    public bool IsPro => Kind is not (AccessKind.Free or AccessKind.Expired);
 }
 
 public static class AccessRules

@@ -24,7 +24,6 @@ public sealed class UpdateClient
     const int Attempts = 5;
     const int UnpackedShare = 5;
     const long FeedLimit = 5L << 20;
-    static readonly TimeSpan Stall = TimeSpan.FromSeconds(60);
 
     /// <summary>
     /// The public keys that are trusted to sign an update.
@@ -75,6 +74,9 @@ public sealed class UpdateClient
     /// <summary>Waits between retries. A test sets its own, and so does not wait.</summary>
     public Func<TimeSpan, CancellationToken, Task> Delay { get; init; }
         = (d, t) => Task.Delay(d, t);
+
+    /// <summary>How long a download may wait for its next bytes. A test sets its own.</summary>
+    public TimeSpan Stall { get; init; } = TimeSpan.FromSeconds(60);
 
     /// <summary>
     /// The minimum of the program, taken when the feed is answered. Not always: a program with
@@ -264,6 +266,95 @@ public sealed class UpdateClient
             if (next == null || hop >= 3 || !UpdateRules.MayRedirect(url, next))
                 throw new UpdateException(UpdateProblem.ServerError, "An unexpected redirect");
             url = next;
+        }
+    }
+
+    /// <summary>
+    /// Downloads the item's installer, or reuses one already downloaded, and checks it against the
+    /// feed's length and SHA-256. A broken download goes on from its ".part" file. Progress runs
+    /// from 0 to 1 on the caller's context. Returns the installer's path.
+    /// </summary>
+    public async Task<string> DownloadInstallerAsync(UpdateItem item, Action<double>? progress = null,
+        CancellationToken cancel = default)
+    {
+        IProgress<double>? report = progress == null ? null : new Progress<double>(progress);
+        var path = FilePath(item);
+        var part = path + ".part";
+        if (File.Exists(path) && Matches(path, item))
+        {
+            report?.Report(1);
+            return path;
+        }
+        CleanDownloads(item);
+        Directory.CreateDirectory(_folder);
+        CheckSpace(item);
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await DownloadPart(item, part, report, cancel);
+                break;
+            }
+            catch (Exception e) when (attempt < Attempts && !cancel.IsCancellationRequested
+                && e is HttpRequestException or IOException or TimeoutException
+                    or UpdateException { Problem: UpdateProblem.ServerError })
+            {
+                Note?.Invoke($"Download attempt {attempt} failed: {e.GetType().Name}");
+                await Delay(TimeSpan.FromSeconds(2 << attempt), cancel);
+            }
+        }
+        if (!Matches(part, item))
+        {
+            TryDelete(part);
+            throw new UpdateException(UpdateProblem.Damaged, "The download does not match the feed");
+        }
+        File.Move(part, path, overwrite: true);
+        Note?.Invoke($"Downloaded: {item.Version}");
+        return path;
+    }
+
+    /// <summary>
+    /// One attempt: asks for what the ".part" file lacks, appends on 206 and starts over on 200.
+    /// </summary>
+    async Task DownloadPart(UpdateItem item, string part, IProgress<double>? report, CancellationToken cancel)
+    {
+        long have = File.Exists(part) ? new FileInfo(part).Length : 0;
+        if (have > item.Length) { TryDelete(part); have = 0; }
+        if (have == item.Length) return;
+        using var stall = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        var tooLong = false;
+        try
+        {
+            stall.CancelAfter(Stall);
+            using var response = await SendFollowing(new Uri(item.Url), have, stall.Token);
+            var append = response.StatusCode == HttpStatusCode.PartialContent;
+            if (!append && response.StatusCode != HttpStatusCode.OK)
+                throw new UpdateException(UpdateProblem.ServerError,
+                    $"The server answered {(int)response.StatusCode}");
+            if (!append) have = 0;
+            await using var body = await response.Content.ReadAsStreamAsync(stall.Token);
+            await using var file = new FileStream(part, append ? FileMode.Append : FileMode.Create,
+                FileAccess.Write, FileShare.None);
+            var buffer = new byte[81920];
+            while (true)
+            {
+                stall.CancelAfter(Stall);
+                var got = await body.ReadAsync(buffer, stall.Token);
+                if (got == 0) break;
+                if (have + got > item.Length) { tooLong = true; break; }
+                await file.WriteAsync(buffer.AsMemory(0, got), cancel);
+                have += got;
+                report?.Report((double)have / item.Length);
+            }
+        }
+        catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
+        {
+            throw new TimeoutException("The download stalled");
+        }
+        if (tooLong)
+        {
+            TryDelete(part);
+            throw new UpdateException(UpdateProblem.Damaged, "The download is longer than the feed says");
         }
     }
 

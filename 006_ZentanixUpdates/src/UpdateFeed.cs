@@ -9,18 +9,6 @@ using System.Xml.Linq;
 
 namespace Zentanix.Updates;
 
-/// <summary>
-/// One feed entry as read, before any check. Version comes from sparkle:shortVersionString and
-/// Build from sparkle:version.
-/// </summary>
-public record UpdateItem(string Version, long Build, string Url,
-    long Length, string Arch, string Sha256, string Signature,
-    string? Os = null, string? MinOs = null, string? PublishedAt = null)
-{
-    // Text per language code: "de", "en" (old app versions show English).
-    public Dictionary<string, string> Notes { get; init; } = [];
-}
-
 // Reads the generated feed. The feed comes from its owner; but it may be changed somewhere along the way.
 public static class UpdateFeed
 {

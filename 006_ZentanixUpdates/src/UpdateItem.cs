@@ -10,8 +10,8 @@ public sealed record UpdateItem(
     long Length,
     string Arch,
     string Sha256,
-    string? Signature,
-    string Os,
+    string Signature,
+    string? Os,
     string? MinOs)
 {
     /// <summary>

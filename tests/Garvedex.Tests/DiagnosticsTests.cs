@@ -1,0 +1,75 @@
+using Zentanix.Diagnostics;
+
+namespace Garvedex.Tests;
+
+public class LogTests
+{
+    [Fact]
+    public void WritesTimestampedLinesRaisesLineAndRollsAtMaxSize()
+    {
+        var file = Path.Combine(Temp.Folder(), "logs", "app.log");
+        var seen = new List<(string, bool)>();
+        void OnLine(string text, bool error) { if (text.StartsWith("probe")) seen.Add((text, error)); }
+        Log.Line += OnLine;
+        try
+        {
+            Log.Start(file);
+            Log.Info("probe one");
+            Log.Error("probe two", new InvalidOperationException("x"));
+            var lines = File.ReadAllLines(file);
+            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} INFO probe one$", lines[0]);
+            Assert.StartsWith("ERROR probe two: InvalidOperationException 0x", lines[1][24..]);
+            // Line gets the bare text, not the fault's description.
+            Assert.Equal([("probe one", false), ("probe two: InvalidOperationException 0x80131509", true)], seen);
+
+            File.AppendAllText(file, new string('x', 2_000_001));
+            Log.Info("probe three");
+            Assert.True(File.Exists(file + ".old"));
+            Assert.EndsWith("INFO probe three", File.ReadAllText(file).TrimEnd());
+        }
+        finally { Log.Line -= OnLine; }
+    }
+
+    [Fact]
+    public void NeverThrowsWhenTheFileCannotBeWritten()
+    {
+        var folder = Temp.Folder();
+        var raised = false;
+        void OnLine(string text, bool _) { if (text == "probe blocked") raised = true; }
+        Log.Line += OnLine;
+        try
+        {
+            // A folder stands where the file should be.
+            Log.Start(folder);
+            Log.Info("probe blocked");
+            Assert.True(raised);
+        }
+        finally { Log.Line -= OnLine; }
+    }
+}
+
+public class ReportTests
+{
+    [Fact]
+    public void ReportsStopAfterThreeOfAKind()
+    {
+        var limit = new ReportLimit(perKind: 3);
+        var e = new IOException();
+        Assert.All(new[] { "id 1", "id 22", "id 3.5" }, t => Assert.True(limit.Allows(t, e)));
+        Assert.False(limit.Allows("id 4,096", e));
+        // Another exception type is another kind.
+        Assert.True(limit.Allows("id 4", new TimeoutException()));
+        Assert.True(limit.Allows("other", e));
+    }
+
+    [Fact]
+    public void CleaningRemovesUserFoldersButNotPublic()
+    {
+        Assert.Equal(@"~\app\x.dll and C:\Users\Public\y",
+            ReportCleaning.WithoutUserPaths(@"C:\Users\someone\app\x.dll and C:\Users\Public\y"));
+        var evt = new Sentry.SentryEvent();
+        evt.Modules[@"D:/users/ann/m.dll"] = "1.0";
+        ReportCleaning.Clean(evt);
+        Assert.Equal("1.0", evt.Modules["~/m.dll"]);
+    }
+}

@@ -13,7 +13,7 @@ public sealed record CaptureItem(CaptureRecord Record, string HistoryPath)
     public bool IsRecording => Record.IsRecording;
 
     /// <summary>The file on disk right now, which is where a rename points.</summary>
-    public string SavedPath => Record.SavedFile;
+    public string? SavedPath => Record.SavedFile;
 
     /// <summary>The capture's own folder; one is one capture, edited in place.</summary>
     public string Folder => System.IO.Path.GetDirectoryName(HistoryPath)!;

@@ -23,9 +23,9 @@ public static class Handles
                 ];
             case Shape.Line(var from, var to):
                 return [(Handle.Start, from), (Handle.End, to)];
-            case Shape.Rectangle(var rect): return RectHandles(rect);
+            case Shape.Rectangle(var rect, _): return RectHandles(rect);
             case Shape.Ellipse(var rect): return RectHandles(rect);
-            case Shape.Redact(var rect): return RectHandles(rect);
+            case Shape.Redact(var rect, _): return RectHandles(rect);
             case Shape.Spotlight(var rect): return RectHandles(rect);
             case Shape.Counter or Shape.Text:
                 // A label with no pointer yet offers its pull handle; once it has one, the tip. No
@@ -33,7 +33,7 @@ public static class Handles
                 return (a.Pointer is null ? LabelPointer.PullHandle(a) : a.Pointer.Tip) is { } at
                     ? [(Handle.End, at)]
                     : [];
-            case Shape.Magnifier(var lens, var source, _):
+            case Shape.Magnifier(var source, var lens):
                 // Only the source's corners are offered, because Handle.Right on a magnifier
                 // always means the lens in Apply.
                 var handles = RectHandles(source)

@@ -83,7 +83,7 @@ public static class Hit
             Shape.Line(var f, var t) => Pencilled(BoundsOf([f, t], pad), a.LineWidth * 2),
             Shape.Rectangle(var r, _) => Pencilled(r.Inset(-pad, -pad), a.LineWidth),
             Shape.Ellipse(var r) => Pencilled(r.Inset(-pad, -pad), a.LineWidth * 2),
-            Shape.Redact(var r) => r,
+            Shape.Redact(var r, _) => r,
             Shape.Spotlight(var r) => r,
             Shape.Freehand(var pts) => BoundsOf(pts, pad),
             Shape.Highlighter(var pts) => BoundsOf(pts, ShapePaths.HighlighterWidth(a.LineWidth) / 2),
@@ -97,7 +97,7 @@ public static class Hit
     /// <summary>The typeset box of a text label, placed at its origin.</summary>
     public static Box TextBox(Shape.Text t)
     {
-        var (width, height) = TextLayout.Size(t.String, t.FontSize, style: t.Style, column: t.Width);
+        var (width, height) = TextLayout.Size(t.String, t.FontSize, style: t.Style, width: t.Width);
         return new Box(t.Origin.X, t.Origin.Y, width, height);
     }
 
@@ -187,7 +187,7 @@ public static class Hit
             Shape.Highlighter(var pts) => new Shape.Highlighter([.. pts.Select(movePt)]),
             Shape.Text t => t with { Origin = movePt(t.Origin) },
             Shape.Counter c => c with { Center = movePt(c.Center) },
-            Shape.Redact(var r) => new Shape.Redact(moveBox(r)),
+            Shape.Redact(var r, var mode) => new Shape.Redact(moveBox(r), mode),
             Shape.Spotlight(var r) => new Shape.Spotlight(moveBox(r)),
             Shape.Magnifier(var src, var lens) => new Shape.Magnifier(moveBox(src), moveBox(lens)),
             _ => a.Shape,

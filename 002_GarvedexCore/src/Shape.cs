@@ -1,5 +1,19 @@
+using System.Text.Json.Serialization;
+
 namespace Garvedex.Core;
 
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[JsonDerivedType(typeof(Shape.Rectangle), "rect")]
+[JsonDerivedType(typeof(Shape.Ellipse), "ellipse")]
+[JsonDerivedType(typeof(Shape.Line), "line")]
+[JsonDerivedType(typeof(Shape.Arrow), "arrow")]
+[JsonDerivedType(typeof(Shape.Text), "text")]
+[JsonDerivedType(typeof(Shape.Freehand), "freehand")]
+[JsonDerivedType(typeof(Shape.Highlighter), "highlighter")]
+[JsonDerivedType(typeof(Shape.Counter), "counter")]
+[JsonDerivedType(typeof(Shape.Redact), "redact")]
+[JsonDerivedType(typeof(Shape.Spotlight), "spotlight")]
+[JsonDerivedType(typeof(Shape.Magnifier), "magnifier")]
 public abstract record Shape
 {
     public sealed record Arrow(Pt From, Pt To, Pt? Control) : Shape;

@@ -6,5 +6,5 @@ namespace Garvedex.Core;
 public static class TextStyles
 {
     /// <summary>True for styles whose outline follows the text shape.</summary>
-    public static bool HasPlate(this TextStyle s) => s is TextStyle.Fried or TextStyle.Contour or TextStyle.EdgeFry or TextStyle.Guetx;
+    public static bool HasPlate(this TextStyle s) => s is TextStyle.Background or TextStyle.Pill or TextStyle.Light or TextStyle.Framed;
 }

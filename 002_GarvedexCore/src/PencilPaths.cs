@@ -27,6 +27,13 @@ public static class PencilPaths
     public static List<List<Pt>> Rectangle(Box r, double w, ref SeededRandom random) =>
         ClosedInk(RectangleLine(r, w, ref random), w, ref random);
 
+    /// <summary>The same rectangle, seeded from a shape's id.</summary>
+    public static List<List<Pt>> Rectangle(Box r, double w, Guid id)
+    {
+        SeededRandom random = new(id);
+        return Rectangle(r, w, ref random);
+    }
+
     public static List<Sample> RectangleLine(Box r, double w, ref SeededRandom random)
     {
         double shorter = Math.Min(r.W, r.H);
@@ -49,6 +56,13 @@ public static class PencilPaths
 
     public static List<List<Pt>> Ellipse(Box r, double w, ref SeededRandom random) =>
         Ink(EllipseLine(r, w, ref random), w, 1, ref random);
+
+    /// <summary>The same ellipse, seeded from a shape's id.</summary>
+    public static List<List<Pt>> Ellipse(Box r, double w, Guid id)
+    {
+        SeededRandom random = new(id);
+        return Ellipse(r, w, ref random);
+    }
 
     public static List<Sample> EllipseLine(Box r, double w, ref SeededRandom random)
     {

@@ -1,3 +1,4 @@
+using Frame = Garvedex.Core.Frame;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -60,7 +61,7 @@ public sealed class AppShell : ICardActions
 		// the app through Shutdown.
 		_updates = new AppUpdates(
 			isBusy: () => _capturing || _recording.IsActive || _library.IsExporting,
-			stop: _app.Shutdown);
+			quit: _app.Shutdown);
 		_updates.Offer.Changed += UpdateTray;
 	}
 
@@ -260,7 +261,7 @@ public sealed class AppShell : ICardActions
 	private async Task Quit()
 	{
 		if (_recording.IsActive)
-			await Task.WhenAny(_recording.Finish(keepFile: true), Task.Delay(TimeSpan.FromSeconds(45)));
+			await Task.WhenAny(_recording.Finish(keep: true), Task.Delay(TimeSpan.FromSeconds(45)));
 		_app.Shutdown();
 	}
 
@@ -274,7 +275,7 @@ public sealed class AppShell : ICardActions
 			case AppAction.EditLast: _editor.OpenLast().Forget(false); break;
 			case AppAction.EditClipboard: _editor.OpenClipboard().Forget(false); break;
 			case AppAction.RestoreCard: _quick.RestoreLast(); break;
-			case AppAction.StopRecording: _recording.Finish(keepFile: true).Forget(false); break;
+			case AppAction.StopRecording: _recording.Finish(keep: true).Forget(false); break;
 			default:
 				// Only captures and recordings are refused while one is running. History, editing,
 				// restoring the card and StopRecording bypass this guard, so a recording can still
@@ -530,9 +531,9 @@ public sealed class AppShell : ICardActions
 	{
 		switch (AppSettings.Current.AfterCapture)
 		{
-			// Recordings never open in the image editor. With OpenInEditor set, they fall through
+			// Recordings never open in the image editor. With OpenEditor set, they fall through
 			// to the quick-access card like every setting other than Nothing.
-			case Garvedex.Core.AfterCapture.OpenInEditor when !item.IsRecording:
+			case Garvedex.Core.AfterCapture.OpenEditor when !item.IsRecording:
 				_editor.Open(item).Forget(false);
 				return;
 			case Garvedex.Core.AfterCapture.Nothing:

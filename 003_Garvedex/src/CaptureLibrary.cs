@@ -483,10 +483,9 @@ public sealed class CaptureLibrary
                 string title;
                 // The text is read first; when cloud naming is on, the cloud gets a small JPEG
                 // of the screenshot along with that text.
-                using var frame = Images.ToFrame(image);
-                // Recognition runs on a worker thread; the frame is disposed when Name returns,
-                // after both recognition and the cloud call.
-                text = await Task.Run(async () => TextRecognition.ClipboardText(await TextRecognition.Recognize(frame), cloudBefore: true));
+                var frame = Images.ToFrame(image);
+                // Recognition runs on a worker thread.
+                text = await Task.Run(async () => TextRecognition.ClipboardText(await TextRecognition.Recognize(frame), keepLineBreaks: true));
                 title = null;
 
                 if (cloud)

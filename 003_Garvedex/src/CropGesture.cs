@@ -159,7 +159,7 @@ internal abstract record CropGesture
                 // small errors do not build up over a drag.
                 return ratio is { } w
                     ? (this, Fitted(ResizeKeeping(g.Original, g.Handle, p, w), Anchor(g.Original, g.Handle), bounds))
-                    : (this, Handles.Resize(g.Original, g.Handle, p).Intersect(bounds) ?? g.Original);
+                    : (this, Handles.Resize(g.Original, g.Handle, p, square: false).Intersect(bounds) ?? g.Original);
 
             case Move g:
                 // The step is measured from the last clamped pointer. Once the pointer turns back,
@@ -167,8 +167,8 @@ internal abstract record CropGesture
                 var moved = g.Rect.Offset(p.X - g.Last.X, p.Y - g.Last.Y);
                 // Math.Clamp throws when min exceeds max. The Math.Max keeps the upper limit at or
                 // above bounds.X even when the rectangle is wider than the bounds.
-                moved.X = Math.Clamp(moved.X, bounds.X, Math.Max(bounds.Right - moved.W, bounds.X));
-                moved.Y = Math.Clamp(moved.Y, bounds.Y, Math.Max(bounds.Bottom - moved.H, bounds.Y));
+                moved = moved with { X = Math.Clamp(moved.X, bounds.X, Math.Max(bounds.Right - moved.W, bounds.X)) };
+                moved = moved with { Y = Math.Clamp(moved.Y, bounds.Y, Math.Max(bounds.Bottom - moved.H, bounds.Y)) };
                 return (new Move(p, moved), moved);
 
             default:

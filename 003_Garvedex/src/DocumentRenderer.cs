@@ -1,3 +1,4 @@
+using Frame = Garvedex.Core.Frame;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -150,7 +151,7 @@ public sealed class DocumentRenderer
         {
             switch (redact.Mode)
             {
-                case RedactMode.Solid:
+                case RedactMode.Blackout:
                     FillSolid(f, x, y, w, h, a.Color);
                     // A solid fill returns here, so only blurred or pixelated areas get the tint.
                     return;
@@ -302,7 +303,7 @@ public sealed class DocumentRenderer
         using (var dc = visual.RenderOpen())
         {
             dc.DrawGeometry(null, Wpf.Pen(Rgba.White, width, false, null),
-                Wpf.Polyline(PathSmoothing.Flatten(stroke.Points, a.Smoothing ?? StrokeSmoothing.Smooth, a.LineWidth)));
+                Wpf.Polyline(PathSmoothing.Flatten(stroke.Points, a.Smoothing ?? StrokeSmoothing.Strong, a.LineWidth)));
         }
         var mask = Images.ToFrame(Images.Rendered(visual, f.Width, f.Height));
         for (int i = 0; i < f.Bgra.Length; i += 4)

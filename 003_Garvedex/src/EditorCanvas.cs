@@ -132,7 +132,7 @@ public sealed class EditorCanvas : FrameworkElement
         using (var dc = _marks.RenderOpen())
         {
             dc.PushTransform(documentSpace);
-            _session.Renderer.DrawMarks(dc, previewDocument, _session.Base, Hidden, typingMarkId: _session.TypingMarkId);
+            _session.Renderer.DrawMarks(dc, previewDocument, _session.Base, Hidden, noLetters: _session.TypingMarkId);
             dc.Pop();
         }
         using (var dc = _overlay.RenderOpen())
@@ -193,7 +193,7 @@ public sealed class EditorCanvas : FrameworkElement
         // Corner ticks are at most 22 units long and never longer than a third of the shorter
         // side, so they cannot meet on a small crop. At zoom 1 a 30 × 90 crop gets ticks of 10.
         var length = Math.Min(22 * unit, Math.Min(r.W, r.H) / 3);
-        var corner = Wpf.Pen(Rgba.White, thickness, square: false);
+        var corner = Wpf.Pen(Rgba.White, thickness, round: true);
         // Each tuple is a corner with the signs that point its ticks inward.
         foreach (var (x, y, dx, dy) in new[] { (r.X, r.Y, 1, 1), (r.Right, r.Y, -1, 1), (r.Right, r.Bottom, -1, -1), (r.X, r.Bottom, 1, -1) })
         {
@@ -209,7 +209,7 @@ public sealed class EditorCanvas : FrameworkElement
         var unit = 1 / _zoom;
         // The white rule under the black dashes keeps the outline visible on both light and dark
         // pixels.
-        dc.DrawRectangle(null, Wpf.Pen(Rgba.White, unit, square: false), Wpf.R(selection));
+        dc.DrawRectangle(null, Wpf.Pen(Rgba.White, unit, round: true), Wpf.R(selection));
         dc.DrawRectangle(null, new Pen(Brushes.Black, unit) { DashStyle = new DashStyle(new[] { 4.0, 4 }, 0) }, Wpf.R(selection));
     }
 
@@ -500,9 +500,9 @@ L.T("Counter", "Счётчик")
         // The magnifier follows its own drag in `AnnotateDrag`, so it never reaches here.
         var shape = g.Tool switch
         {
-            EditorTool.Arrow => (Shape)new Shape.Arrow(g.Start, shift ? Constraints.SnapAngle(g.Start, p) : p),
+            EditorTool.Arrow => (Shape)new Shape.Arrow(g.Start, shift ? Constraints.SnapAngle(g.Start, p) : p, null),
             EditorTool.Line => new Shape.Line(g.Start, shift ? Constraints.SnapAngle(g.Start, p) : p),
-            EditorTool.Rectangle => new Shape.Rectangle(Constraints.Rect(g.Start, p, shift)),
+            EditorTool.Rectangle => new Shape.Rectangle(Constraints.Rect(g.Start, p, shift), Filled: false),
             EditorTool.FilledRectangle => new Shape.Rectangle(Constraints.Rect(g.Start, p, shift), Filled: true),
             EditorTool.Ellipse => new Shape.Ellipse(Constraints.Rect(g.Start, p, shift)),
             EditorTool.Redact => new Shape.Redact(Constraints.Rect(g.Start, p, shift), session.Styles.For(EditorTool.Redact).RedactMode),
@@ -693,7 +693,7 @@ L.T("Counter", "Счётчик")
         // A copy leaves the picture as it is. A move samples a fill from around the region's
         // centre, within its larger side.
         var backdrop = g.Copy ? (Rgba?)null : session.SampleBackground(region.Center, Math.Max(region.W, region.H));
-        var cut = new PixelEdit(Guid.NewGuid(), new PixelEditKind.Piece(region, new Pt(region.X, region.Y), Backdrop: backdrop));
+        var cut = new PixelEdit(Guid.NewGuid(), new PixelEditKind.Piece(region, new Pt(region.X, region.Y), CutFill: backdrop));
         session.Preview(session.Document with { PixelEdits = [.. session.Document.PixelEdits, cut] });
         session.SelectedEdit = cut.Id;
         return g with { Edit = cut.Id };
@@ -788,7 +788,7 @@ L.T("Text", "Текст")
         session.EditingTextId = id;
         session.SelectedEdit = id;
         // Any other weight shows as normal.
-        var weight = style.Weight switch { TextWeight.Medium => FontWeights.Medium, TextWeight.SemiBold => FontWeights.SemiBold, TextWeight.Bold => FontWeights.Bold, _ => FontWeights.Normal };
+        var weight = style.Weight switch { TextWeight.Medium => FontWeights.Medium, TextWeight.Semibold => FontWeights.SemiBold, TextWeight.Bold => FontWeights.Bold, _ => FontWeights.Normal };
         var typing = NewField(style.String, style.FontSize, style.Origin, Wpf.Color(style.Color), weight);
         session.RedrawNeeded();
         _finishTyping = () =>

@@ -78,12 +78,12 @@ public sealed class EditorCoordinator
             if (DocumentJson.UnreadableMarks(data) > 0)
             {
                 // не очищены: иначе сохранение стёрло бы их навсегда
-                await _library.SetAsideProject(item);
+                await _library.SetAsideProject(item, newer: false);
             }
             else if (DocumentJson.IsFromNewerApp(data))
             {
                 // формат новее нашего: открыть копией, исходный нетронут
-                await _library.SetAsideProject(item, asCopy: true);
+                await _library.SetAsideProject(item, newer: true);
                 Toast.Show(L.T("These marks were made in a newer Garvedex",
                                "Эти пометки сделаны в более новом Garvedex"),
                     L.T("They are kept as they were; your edits go into a copy",
@@ -98,7 +98,7 @@ public sealed class EditorCoordinator
             Log.Info("Unreadable project, kept aside");
             // data stays null when LoadProject itself failed. Then nothing was read, so nothing is
             // set aside.
-            if (data != null) await _library.SetAsideProject(item);
+            if (data != null) await _library.SetAsideProject(item, newer: false);
             return null;
         }
     }
@@ -126,7 +126,7 @@ public sealed class EditorCoordinator
     {
         var image = ClipboardHelper.GetImage();
         if (image == null) { Toast.Show(L.T("No image on the clipboard", "В буфере нет картинки")); return; }
-        var item = await _library.Import(image, 1);
+        var item = await _library.Import(image, 1, L.T("Clipboard", "Буфер обмена"));
         await Open(item);
     }
 

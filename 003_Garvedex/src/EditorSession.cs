@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvedex.Core;
+using TextAlignment = Garvedex.Core.TextAlignment;
 using System.Windows.Media.Imaging;
 
 namespace Garvedex;
@@ -182,9 +183,9 @@ public sealed class EditorSession
         var annotation = new Annotation(Guid.NewGuid(), shape, style.Rgba, Math.Max(style.LineWidth * Scale, 1))
         {
             LineStyle = ToolStyles.HasPencil(effective) ? style.LineStyle : null,
-            Smoothing = effective is EditorTool.FreeDrawing or EditorTool.Marker ? style.Smoothing : null,
+            Smoothing = effective is EditorTool.Pencil or EditorTool.Highlighter ? style.Smoothing : null,
+            Pointer = null,
         };
-        annotation.Pointer = null;
         return annotation;
     }
 

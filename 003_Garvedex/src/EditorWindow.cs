@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Garvedex.Core;
 using Brushes = System.Windows.Media.Brushes;
+using TextAlignment = System.Windows.TextAlignment;
 
 namespace Garvedex;
 
@@ -270,7 +271,7 @@ public sealed class EditorWindow : Window
             Session.RedrawNeeded();
         }));
         _cropBar.Children.Add(Ui.TextButton(L.T("Cancel", "Отмена"), Session.CancelCrop));
-        _cropBar.Children.Add(Ui.TextButton(L.T("Crop", "Обрезать"), Session.ApplyCrop, primary: true));
+        _cropBar.Children.Add(Ui.TextButton(L.T("Crop", "Обрезать"), Session.ApplyCrop, accent: true));
     }
 
     private FrameworkElement BuildBottomBar()
@@ -342,7 +343,7 @@ public sealed class EditorWindow : Window
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
         bar.Children.Add(group);
         bar.Children.Add(Ui.Group(more!));
-        bar.Children.Add(Ui.TextButton(L.T("Save", "Сохранить"), () => SaveDocument().Forget(), primary: true));
+        bar.Children.Add(Ui.TextButton(L.T("Save", "Сохранить"), () => SaveDocument().Forget(), accent: true));
         return bar;
     }
 
@@ -350,7 +351,7 @@ public sealed class EditorWindow : Window
     {
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
         bar.Children.Add(Ui.TextButton(L.T("Cancel", "Отмена"), CancelPicture));
-        bar.Children.Add(Ui.TextButton(L.T("Done", "Готово"), () => Session.SetMode(EditorMode.Annotate), primary: true));
+        bar.Children.Add(Ui.TextButton(L.T("Done", "Готово"), () => Session.SetMode(EditorMode.Annotate), accent: true));
         return bar;
     }
 
@@ -508,9 +509,9 @@ public sealed class EditorWindow : Window
             heading(L.T("Text style", "Стиль текста"));
             AddChoice(panel, new (TextStyle, string)[]
             {
-                (TextStyle.FilledBox, L.T("Plate", "Плашка")), (TextStyle.Pill, L.T("Pill", "Таблетка")),
-                (TextStyle.LightBox, L.T("Light", "Светлая")), (TextStyle.OutlinedBox, L.T("Frame", "Рамка")),
-                (TextStyle.Outline, L.T("Outline", "Контур")), (TextStyle.Plain, L.T("Plain", "Простой"))
+                (TextStyle.Background, L.T("Plate", "Плашка")), (TextStyle.Pill, L.T("Pill", "Таблетка")),
+                (TextStyle.Light, L.T("Light", "Светлая")), (TextStyle.Framed, L.T("Frame", "Рамка")),
+                (TextStyle.Outlined, L.T("Outline", "Контур")), (TextStyle.Plain, L.T("Plain", "Простой"))
             }, style.TextStyle, v => SetTextStyle(v));
         }
         if (tool == EditorTool.Redact)
@@ -520,7 +521,7 @@ public sealed class EditorWindow : Window
             {
                 (RedactMode.Pixelate, L.T("Pixels", "Пиксели")),
                 (RedactMode.Blur, L.T("Blur", "Размытие")),
-                (RedactMode.SolidFill, L.T("Solid", "Закрасить"))
+                (RedactMode.Blackout, L.T("Solid", "Закрасить"))
             }, style.RedactMode, v => SetRedact(v));
         }
         if (tool is EditorTool.Text or EditorTool.Counter)
@@ -538,7 +539,7 @@ public sealed class EditorWindow : Window
             heading(L.T("Smoothing", "Сглаживание"));
             AddChoice(panel, new (StrokeSmoothing, string)[]
             {
-                (StrokeSmoothing.Off, L.T("None", "Нет")),
+                (StrokeSmoothing.None, L.T("None", "Нет")),
                 (StrokeSmoothing.Normal, L.T("Normal", "Обычное")),
                 (StrokeSmoothing.Strong, L.T("Strong", "Сильное"))
             }, style.Smoothing, v => SetSmoothing(tool, v));

@@ -1,3 +1,4 @@
+using Frame = Garvedex.Core.Frame;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -56,7 +57,7 @@ public static class Images
     /// opaque white background.
     /// </summary>
     /// <param name="quality">JPEG quality in 0..1; ignored for PNG.</param>
-    public static byte[] Encode(BitmapSource image, ImageFormat format, double quality)
+    public static byte[] Encode(BitmapSource image, ImageFormat format, double quality = 1)
     {
         // Quality 0.75 becomes level 75. The cast truncates, and the clamp keeps the level in
         // 1..100, so quality 0 still encodes at 1.

@@ -60,7 +60,7 @@ internal static class MarkDrawing
 			case Freehand free:
 				if (!Ink(dc, a, brush))
 					dc.DrawGeometry(null, LinePen(a), Cached(a, "stroke", () => Wpf.Polyline(
-						PathSmoothing.Flatten(free.Points, a.Smoothing ?? StrokeSmoothing.Handwriting, a.LineWidth))));
+						PathSmoothing.Flatten(free.Points, a.Smoothing ?? StrokeSmoothing.Normal, a.LineWidth))));
 				break;
 			case Text text:
 				Pointer(dc, a); Text(dc, a, text, letters);
@@ -76,7 +76,7 @@ internal static class MarkDrawing
 
 	/// <summary>As drawn — the pen width, dashed if the annotation is, rounded joins and caps.</summary>
 	private static Pen LinePen(Annotation a) => Wpf.Pen(a.Color, a.LineWidth, true,
-		a.LineStyle == Core.LineStyle.Dash ? new DashStyle(ShapePaths.DashPattern(a.LineWidth).Select(v => v / a.LineWidth), 0) : null);
+		a.LineStyle == Core.LineStyle.Dashed ? new DashStyle(ShapePaths.DashPattern(a.LineWidth).Select(v => v / a.LineWidth), 0) : null);
 
 	/// <summary>The ink's outline, when the annotation carries one — the stroke exactly as written, taper and all.</summary>
 	private static bool Ink(DrawingContext dc, Annotation a, Brush brush)
@@ -156,13 +156,13 @@ internal static class MarkDrawing
 					Head(dc, from, tip, w, brush);
 				}
 				break;
-			case PointerKind.Ring:
+			case PointerKind.Line:
 				// Example: w = 2 gives a 1.5 line (1.2 raised to the floor) and a dot of radius
 				// 3.2.
 				dc.DrawLine(Wpf.Pen(a.Color, Math.Max(w * 0.6, 1.5)), Wpf.P(tip), Wpf.P(from));
 				dc.DrawEllipse(brush, null, Wpf.P(from), w * 1.1 + 1, w * 1.1 + 1);
 				break;
-			case PointerKind.Callout:
+			case PointerKind.Tail:
 				var bubble = LabelPointer.Tail(a, box, from);
 				dc.DrawGeometry(brush, null, a.IsPencil ? Wpf.Polygons(HandDrawn.Shape([bubble], a.Id)) : Wpf.Polygons([bubble]));
 				break;
@@ -170,7 +170,7 @@ internal static class MarkDrawing
 	}
 
 	/// <summary>True when the label draws its own tail — a callout on a plated text or a hand-drawn counter.</summary>
-	private static bool HasOwnTail(Annotation a) => a.Pointer is { Kind: PointerKind.Callout }
+	private static bool HasOwnTail(Annotation a) => a.Pointer is { Kind: PointerKind.Tail }
 		&& (a.Shape is Text { Style: var style } && TextStyles.HasPlate(style) || a.Shape is Shape.Counter && a.IsPencil);
 
 	/// <summary>A label grown into its tail, so the tail joins the label's outline.</summary>
@@ -190,17 +190,17 @@ internal static class MarkDrawing
 		if (!TextStyles.HasPlate(s.Style)) return;
 		var box = Hit.TextBox(s);
 		// A frame's plate stops at the frame, so the rule around the text isn't buried under its own fill.
-		var frame = s.Style == Core.TextStyle.Frame ? TextLayout.FrameWidth(s.FontSize) : 0.0;
+		var frame = s.Style == Core.TextStyle.Framed ? TextLayout.FrameWidth(s.FontSize) : 0.0;
 		// The pen straddles the edge, so insetting by half the frame width puts its outer edge on
 		// the text box.
 		var fill = box.Inset(frame / 2, frame / 2);
-		var geometry = a.IsPencil && s.Style != Core.TextStyle.Band
+		var geometry = a.IsPencil && s.Style != Core.TextStyle.Pill
 			? Wpf.Polygons(HandDrawn.Shape([PencilCorners.Loop(fill, PencilCorners.Radii(PencilCorners.Pattern(a.Id), fill.H * 0.25))], a.Id))
 			: new RectangleGeometry(Wpf.R(fill), TextLayout.PlateRadius(box, s.FontSize, s.Style), TextLayout.PlateRadius(box, s.FontSize, s.Style));
 		geometry = WithTail(a, geometry, box);
-		if (s.Style == Core.TextStyle.Frame)
+		if (s.Style == Core.TextStyle.Framed)
 			dc.DrawGeometry(Wpf.Brush(TextLayout.FrameFill(a.Color)), Wpf.Pen(a.Color, frame), geometry);
-		else dc.DrawGeometry(Wpf.Brush(s.Style == Core.TextStyle.Plate ? a.Color.WithAlpha(0.2) : a.Color), null, geometry);
+		else dc.DrawGeometry(Wpf.Brush(s.Style == Core.TextStyle.Light ? a.Color.WithAlpha(0.2) : a.Color), null, geometry);
 	}
 
 	private static void Text(DrawingContext dc, Annotation a, Text s, bool letters)
@@ -214,7 +214,7 @@ internal static class MarkDrawing
 			Wpf.Brush(TextLayout.TextColor(s.Style, a.Color)), TextLayout.LineWidth(s.FontSize, s.Style, s.Width));
 		// The pen straddles the glyph edges and DrawText covers its inner half, leaving an outline
 		// outside the letters.
-		if (s.Style == TextStyle.Comic)  // a white outline behind the letters, like a subtitle's
+		if (s.Style == TextStyle.Outlined)  // a white outline behind the letters, like a subtitle's
 			dc.DrawGeometry(Brushes.White, Wpf.Pen(Core.Rgba.White, s.FontSize * 0.25), shown.BuildGeometry(point));
 		dc.DrawText(shown, point);
 	}

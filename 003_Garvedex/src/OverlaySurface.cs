@@ -65,7 +65,7 @@ sealed class OverlaySurface : FrameworkElement
         if (r is { } box)
         {
             dc.DrawRectangle(null, control.Mode == OverlayMode.Window ? Accent : White, Wpf.R(box));
-            if (control.Mode == OverlayMode.Region)
+            if (control.Mode == OverlayMode.Area)
                 Label(dc, box, $"{(int)box.W} × {(int)box.H}");
             else if (control.Hovered is { } w)
                 Label(dc, box, string.IsNullOrEmpty(w.App) ? w.Title : w.App);
@@ -73,9 +73,9 @@ sealed class OverlaySurface : FrameworkElement
 
         if (b.Contains(control.Cursor))
         {
-            if (control.Mode == OverlayMode.Region && control.ShowCrosshair && control.Selection == null)
+            if (control.Mode == OverlayMode.Area && control.ShowCrosshair && control.Selection == null)
                 Crosshair(dc, b);
-            if (control.Mode == OverlayMode.Region && control.ShowMagnifier)
+            if (control.Mode == OverlayMode.Area && control.ShowMagnifier)
                 Loupe(dc, b);
         }
 

@@ -170,8 +170,8 @@ public sealed class RecordingController
 
         double scale = s.RecordQuality switch
         {
-            RecordQuality.Small => 0.05,
-            RecordQuality.Balanced => 0.10,
+            RecordQuality.Low => 0.05,
+            RecordQuality.Medium => 0.10,
             _ => 0.18
         };
 

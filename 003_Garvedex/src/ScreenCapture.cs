@@ -1,3 +1,4 @@
+using Frame = Garvedex.Core.Frame;
 using System.Runtime.InteropServices;
 using Garvedex.Core;
 using static Garvedex.Native;

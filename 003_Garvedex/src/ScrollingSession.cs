@@ -77,17 +77,17 @@ public sealed partial class ScrollingSession
         row.Children.Add(_autoButton);
         row.Children.Add(Ui.BarTextButton(L.T("Cancel", "Отмена"), () => Finish(false, false)));
         row.Children.Add(Ui.BarTextButton(L.T("Copy", "Копировать"), () => Finish(true, true)));
-        row.Children.Add(Ui.BarTextButton(L.T("Done", "Готово"), () => Finish(true, false), primary: true));
+        row.Children.Add(Ui.BarTextButton(L.T("Done", "Готово"), () => Finish(true, false), accent: true));
 
         _frame = AreaFrame.Show(_rect, _display);
-        _bar = Ui.FloatingBar(row, hideOnDeactivate: false);
+        _bar = Ui.FloatingBar(row, activates: false);
         Ui.PlaceBottomCenter(_bar, _display, 24);
         _bar.Show();
     }
 
     void Finish(bool keep, bool copyOnly)
     {
-        // Only the first call counts, whether it comes from a button or from AtEnd. The loop sees
+        // Only the first call counts, whether it comes from a button or from the end of the page. The loop sees
         // _running at its next check and sets the result after it exits.
         if (!_running) return;
         _running = false;
@@ -112,8 +112,8 @@ public sealed partial class ScrollingSession
         while (_running)
         {
             // When auto-scroll could not move the page, wait for a settled frame instead.
-            bool moved = !_auto || AutoScroll.StepTo(_rect, _stitcher.Height, _stitcher.TrackedHeight);
-            var step = moved ? _stitcher.FramesMoving : _stitcher.FramesSettling;
+            bool moved = !_auto || AutoScroll.StepTo(_rect);
+            var step = moved ? FramesMoving : FramesSettling;
             var frame = await CaptureGrab.GrabSettledAsync(_rect, step);
             // A button pressed during the grab wins, and this frame is dropped.
             if (!_running) break;
@@ -133,9 +133,6 @@ public sealed partial class ScrollingSession
             }
             _failed = 0;
 
-            // The height before this frame, plus the height of every grab added since, goes to the
-            // settling check beside the stitcher's real height.
-            int before = _stitcher.Height;
             StitchOutcome outcome;
             try { outcome = await Task.Run(() => _stitcher.Add(frame)); }
             catch (OutOfMemoryException)
@@ -148,7 +145,7 @@ public sealed partial class ScrollingSession
             }
 
             Handle(outcome);
-            // Handle can end the session itself when the stitcher reports AtEnd.
+            // Handle can end the session itself at the height cap or the end of the page.
             if (!_running) break;
 
             if (_auto) await AutoStep();
@@ -157,27 +154,22 @@ public sealed partial class ScrollingSession
                 // The grab follows right after the wheel moves the page, so leftovers of the
                 // previous frame can still be on screen: wait until the page has settled.
                 await Task.Delay(45);
-                while (!_settling.Settled(before + frame.Image.Height, _stitcher.Height, outcome))
+                _settling.Start(DateTime.UtcNow);
+                // Settled once two grabs in a row match, or once the wait has run out.
+                for (var last = frame; !_settling.Settled(last, DateTime.UtcNow);)
                 {
                     await Task.Delay(40);
                     if (!_running) break;
                     var late = await CaptureGrab.GrabSettledAsync(_rect, step);
                     if (!_running || late is null) break;
-                    // Time spent in the stitcher itself is not the page settling and must not count against it.
-                    long start = Stopwatch.GetTimestamp();
-                    var late2 = _stitcher.Add(late);
-                    _settling.Observe(Stopwatch.GetElapsedTime(start));
-                    // A Same result does not replace the outcome, so the settling check keeps
-                    // seeing the last real change.
-                    if (late2 != StitchOutcome.Same) outcome = late2;
-                    before += late.Image.Height;
-                    Handle(late2);
+                    last = late;
+                    Handle(await Task.Run(() => _stitcher.Add(late)));
                 }
             }
         }
         // A cancel gives the default pair, a null picture and no copy. So does a kept session that
         // stitched nothing.
-        _result.TrySetResult(_keep && _stitcher.Height > 0 ? (_stitcher.Result(), _copyOnly) : default);
+        _result.TrySetResult(_keep && _stitcher.Height > 0 ? (_stitcher.Image(), _copyOnly) : default);
     }
 
     void Handle(StitchOutcome outcome)
@@ -185,7 +177,7 @@ public sealed partial class ScrollingSession
         switch (outcome)
         {
             case StitchOutcome.Added:
-            case StitchOutcome.Placed:
+            case StitchOutcome.First:
                 _lost = 0;
                 _quiet = 0;
                 SetStatus($"{_stitcher.Height:N0} px");
@@ -196,12 +188,16 @@ public sealed partial class ScrollingSession
                     Toast.Show(L.T("That is already very long", "Уже очень длинно"), L.T("Press Done when you have what you need", "Нажми «Готово», когда хватит"));
                 }
                 break;
-            case StitchOutcome.Same:
+            case StitchOutcome.Unchanged:
+            case StitchOutcome.Revisited:
                 _lost = 0;
+                // Auto-scroll steps that bring nothing new have reached the end of the page, which
+                // keeps the image, the same as Done.
+                if (_auto && ++_quiet >= StepsWithoutNews) Finish(true, false);
                 break;
             case StitchOutcome.Lost:
-                // Three Lost results in a row are needed. Added, Placed and Same all reset the
-                // count.
+                // Three Lost results in a row are needed. Added, First, Unchanged and Revisited all reset
+                // the count.
                 if (++_lost < LostFrames) break;
                 _auto = false;
                 // The button is enabled again so the user can restart auto-scroll after scrolling
@@ -209,7 +205,7 @@ public sealed partial class ScrollingSession
                 if (_autoButton != null) _autoButton.IsEnabled = true;
                 SetStatus(L.T("Lost the place: scroll back a little", "Потерял место: прокрути немного назад"));
                 break;
-            case StitchOutcome.AtEnd:
+            case StitchOutcome.Full:
                 Toast.Show(L.T("The image is as long as it can be", "Картинка уже максимальной длины"));
                 // Reaching the end keeps the image, the same as Done.
                 Finish(true, false);
@@ -228,7 +224,7 @@ public sealed partial class ScrollingSession
     {
         const int Frames = 3;
 
-        AutoScroll.Start(_rect, _stitcher.Height);
+        AutoScroll.Start(_rect);
         for (int i = 1; i <= Frames; i++)
         {
             if (i > 1) await Task.Delay(55);

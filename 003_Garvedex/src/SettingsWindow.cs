@@ -266,7 +266,7 @@ public sealed class SettingsWindow : Window
         p.Choice(L.T("Style of marks", "Стиль пометок"),
             L.T("Hand-drawn or even lines", "От руки или ровными линиями"),
             [
-                (Core.DrawingStyle.Neat, L.T("Pencil", "Карандаш")),
+                (Core.DrawingStyle.Pencil, L.T("Pencil", "Карандаш")),
                 (Core.DrawingStyle.Classic, L.T("Classic", "Классический"))
             ],
             S.DrawingStyle, v => { S.DrawingStyle = v; AppSettings.Save(); _drawingChanged(); });
@@ -292,10 +292,10 @@ public sealed class SettingsWindow : Window
         var cards = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, -14, 14) };
         cards.Children.Add(ChoiceCard(L.T("Show", "Показать"),
             [
-                (Core.AfterCapture.Overlay, L.T("Thumbnail", "Миниатюру"),
+                (Core.AfterCapture.QuickAccess, L.T("Thumbnail", "Миниатюру"),
                     L.T("Appears in the corner: copy and drag from there",
                         "Появляется в углу экрана, оттуда копируй и перетаскивай")),
-                (Core.AfterCapture.Editor, L.T("Editor", "Редактор"),
+                (Core.AfterCapture.OpenEditor, L.T("Editor", "Редактор"),
                     L.T("The capture opens straight away for marks", "Снимок сразу открывается для пометок")),
                 (Core.AfterCapture.Nothing, L.T("Nothing", "Ничего"),
                     L.T("The capture only goes where set next to this",
@@ -344,7 +344,7 @@ public sealed class SettingsWindow : Window
             S.SaveFolder = dialog.FolderName;
             AppSettings.Save();
             folder.Text = dialog.FolderName;
-        }, outlined: false);
+        }, accent: false);
         page.Row(L.T("Folder", "Папка"), null, new StackPanel { Orientation = Orientation.Horizontal, Children = { folder, browse } });
 
         page.Switch(L.T("Ask where to save", "Спрашивать, куда сохранять"),
@@ -518,7 +518,7 @@ public sealed class SettingsWindow : Window
         box.LostFocus += (_, _) => Save();
         p.Row(L.T("Anthropic API key", "Ключ Anthropic API"), null,
             new StackPanel { Orientation = Orientation.Horizontal, Children = { box,
-                Ui.TextButton(L.T("Check", "Проверить"), () => { Save(); if (!edited) Check(); }, outlined: false) } });
+                Ui.TextButton(L.T("Check", "Проверить"), () => { Save(); if (!edited) Check(); }, accent: false) } });
         p.Add(state);
 
         // A saved key waits for "Check"; without one, say so at once.
@@ -600,7 +600,7 @@ public sealed class SettingsWindow : Window
                 // and the shell then always has a folder to open.
                 Directory.CreateDirectory(AppPaths.History);
                 Process.Start(new ProcessStartInfo(AppPaths.History) { UseShellExecute = true });
-            }, outlined: false));
+            }, accent: false));
         return p.Root;
     }
 
@@ -664,7 +664,7 @@ public sealed class SettingsWindow : Window
             _updates.Client.LastCheck is { } last
                 ? L.T("Last checked: ", "Последняя проверка: ") + AppLicense.Date(last)
                 : null,
-            Ui.TextButton(L.T("Check now", "Проверить"), () => _updates.CheckNow().Forget(false), outlined: false));
+            Ui.TextButton(L.T("Check now", "Проверить"), () => _updates.CheckNow().Forget(false), accent: false));
         // The automatic-check switch exists only in an installed copy.
         if (AppUpdates.IsInstalled)
         {
@@ -687,7 +687,7 @@ public sealed class SettingsWindow : Window
                     "Чужие компоненты внутри приложения и тексты их лицензий."),
                 Ui.TextButton(L.T("Show", "Показать"),
                     () => Process.Start(new ProcessStartInfo(AppLicense.NoticesPath) { UseShellExecute = true }),
-                    outlined: false));
+                    accent: false));
         }
 
         p.Heading(L.T("Help", "Помощь"));
@@ -698,7 +698,7 @@ public sealed class SettingsWindow : Window
                 "Версии приложения и Windows и что происходило перед ошибкой; твоих снимков, текстов и имён файлов там нет"),
             S.SendErrorReports, v => { S.SendErrorReports = v; S.ErrorReportsAsked = true; AppSettings.Save(); });
         p.Row(L.T("Welcome tour", "Знакомство"), null,
-            Ui.TextButton(L.T("Show again", "Показать заново"), _restartOnboarding, outlined: false));
+            Ui.TextButton(L.T("Show again", "Показать заново"), _restartOnboarding, accent: false));
         p.Row(L.T("Log", "Журнал"), L.T("Send it along when reporting a problem",
             "Пришли его, когда сообщаешь о проблеме"),
             Ui.TextButton(L.T("Open folder", "Открыть папку"), () =>
@@ -708,7 +708,7 @@ public sealed class SettingsWindow : Window
                 var folder = Path.GetDirectoryName(AppPaths.LogFile)!;
                 Directory.CreateDirectory(folder);
                 Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
-            }, outlined: false));
+            }, accent: false));
         return p.Root;
     }
 
@@ -742,7 +742,7 @@ public sealed class SettingsWindow : Window
         if (service.Access.Kind == AccessKind.Licensed && key != null)
         {
             p.Row(L.T("License key", "Лицензионный ключ"), key.Id, Ui.TextButton(
-                L.T("Remove key", "Убрать ключ"), service.Deactivate, outlined: false));
+                L.T("Remove key", "Убрать ключ"), service.Deactivate, accent: false));
             AddKeyEntry(p, L.T("Replace key", "Заменить ключ"));
         }
         else
@@ -756,15 +756,15 @@ public sealed class SettingsWindow : Window
                         "Ключ придёт на почту; ссылка из письма сама активирует приложение."),
                     Ui.TextButton(L.T("Buy", "Купить"),
                         () => Process.Start(new ProcessStartInfo(buy.AbsoluteUri) { UseShellExecute = true }),
-                        outlined: true));
+                        accent: true));
             }
             AddKeyEntry(p, L.T("License key", "Лицензионный ключ"));
 
             // Keys that do not fit any more are kept, and so is
             // the way to remove them.
-            if (key != null || service.Issue == LicenseIssue.KeyNoLongerMatches)
+            if (key != null || service.Issue == LicenseIssue.Unverified)
                 p.Row(L.T("Saved key", "Сохранённый ключ"), key?.Id, Ui.TextButton(
-                    L.T("Remove key", "Убрать ключ"), service.Deactivate, outlined: false));
+                    L.T("Remove key", "Убрать ключ"), service.Deactivate, accent: false));
         }
 
         if (service.FirstSeen is { } since)
@@ -792,7 +792,7 @@ public sealed class SettingsWindow : Window
                 if (AppLicense.Service.Activate(box.Text)) return;
                 problem.Text = AppLicense.KeyDoesNotFit;
                 problem.Visibility = Visibility.Visible;
-            }, outlined: false) }
+            }, accent: false) }
         });
         p.Add(problem);
     }

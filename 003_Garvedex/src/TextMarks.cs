@@ -32,7 +32,7 @@ internal static class TextMarks
 		var weight = t.Weight switch
 		{
 			TextWeight.Medium => FontWeights.Medium,
-			TextWeight.SemiBold => FontWeights.SemiBold,
+			TextWeight.Semibold => FontWeights.SemiBold,
 			TextWeight.Bold => FontWeights.Bold,
 			_ => FontWeights.Normal,
 		};

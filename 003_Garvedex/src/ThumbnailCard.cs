@@ -250,7 +250,7 @@ public sealed class ThumbnailCard : Window
     {
         _autoClose = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
         // The timer is stopped first so it cannot tick again. An auto-close saves.
-        _autoClose.Tick += delegate { _autoClose!.Stop(); _controller.Close(this, save: true); };
+        _autoClose.Tick += delegate { _autoClose!.Stop(); _controller.Close(this, remember: true); };
         _autoClose.Start();
     }
 
@@ -278,7 +278,7 @@ public sealed class ThumbnailCard : Window
             // DoDragDrop returns only when the drop finishes or is cancelled.
             var result = DragDrop.DoDragDrop(this,
                 new System.Windows.DataObject(DataFormats.FileDrop, new[] { file }), DragDropEffects.Copy);
-            if (result != DragDropEffects.None) _controller.Close(this, save: true);
+            if (result != DragDropEffects.None) _controller.Close(this, remember: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             { Toast.Failed(L.T("Could not prepare the file", "Не удалось подготовить файл"), exception); }
@@ -291,7 +291,7 @@ public sealed class ThumbnailCard : Window
         try
         {
             await _library.Copy(Item);
-            if (!keepOpen) _controller.Close(this, save: true);
+            if (!keepOpen) _controller.Close(this, remember: true);
             else Toast.Show(L.T("Copied", "Скопировано"));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or COMException)
@@ -398,7 +398,7 @@ public sealed class ThumbnailCard : Window
     {
         // Once the file is in the Recycle Bin there is nothing to save, so the card closes with
         // save false.
-        try { await _library.Trash(Item); _controller.Close(this, save: false); }
+        try { await _library.Trash(Item); _controller.Close(this, remember: false); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             { Toast.Failed(L.T("Could not move the screenshot to the Recycle Bin", "Не удалось переместить снимок в Корзину"), exception); }
     }

@@ -6,6 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
+/// <summary>What a toast tells of: an error wears the danger colour round its edge.</summary>
+public enum ToastKind { Info, Error }
+
 /// <summary>
 /// A small floating message for moments when the preview isn't on screen —
 /// a save still writing, a clip ready, an error — drawn to match the app.
@@ -14,7 +17,7 @@ public static class Toast
 {
     static Window? _current;
 
-    public static void Show(string title, string? detail = null)
+    public static void Show(string title, string? detail = null, ToastKind kind = ToastKind.Info)
     {
         // Only one toast shows at a time. A new one replaces the previous.
         _current?.Close();
@@ -52,7 +55,7 @@ public static class Toast
             Content = new Border
             {
                 Background = Theme.BarBack,
-                BorderBrush = Theme.BarStroke,
+                BorderBrush = kind == ToastKind.Error ? Theme.Danger : Theme.BarStroke,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 Child = stack,
@@ -100,6 +103,19 @@ public static class Toast
             e is IOException or UnauthorizedAccessException
                 ? CaptureLibrary.Describe(e)
                 : e?.Message;
-        Show(message, detail);
+        Show(message, detail, ToastKind.Error);
+    }
+
+    /// <summary>
+    /// Runs what a later launch asked for. It comes from no window, so a failure is said here
+    /// rather than lost with the listener that received it.
+    /// </summary>
+    public static void Run(Action action)
+    {
+        try { action(); }
+        catch (Exception e)
+        {
+            Failed(L.T("Could not do what Garvedex was asked", "Не удалось выполнить запрос к Garvedex"), e);
+        }
     }
 }

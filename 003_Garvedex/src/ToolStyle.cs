@@ -20,8 +20,8 @@ public sealed class ToolStyle
 
     public string Color { get; set; } = "#FF3B30";
     public int Size { get; set; } = 2;
-    public TextStyle TextStyle { get; set; } = TextStyle.Outline;
-    public StrokeSmoothing Smoothing { get; set; } = StrokeSmoothing.BSpline;
+    public TextStyle TextStyle { get; set; } = TextStyle.Outlined;
+    public StrokeSmoothing Smoothing { get; set; } = StrokeSmoothing.Strong;
     public PointerKind PointerKind { get; set; }
     public RedactMode RedactMode { get; set; }
 
@@ -71,7 +71,7 @@ public sealed class ToolStyle
                 style.Rgba = Rgba.Yellow; style.Size = 3;
                 break;
             case EditorTool.Pencil:
-                style.Smoothing = StrokeSmoothing.Freehand;
+                style.Smoothing = StrokeSmoothing.Normal;
                 break;
             case EditorTool.Redact:
                 style.Rgba = Rgba.Black;
@@ -83,7 +83,7 @@ public sealed class ToolStyle
                 break;
             case EditorTool.Text:
             case EditorTool.Counter:
-                style.PointerKind = PointerKind.Speech;
+                style.PointerKind = PointerKind.Tail;
                 break;
         }
         return style;

@@ -81,17 +81,17 @@ public sealed class ToolStyles
         // The check is by enum name because that is how the setting is persisted. An unchanged
         // setting leaves every tool's current style alone.
         if (_appliedDrawing == drawing.ToString()) return;
-        var cleaner = drawing == DrawingStyle.Cleaner;
+        var cleaner = drawing == DrawingStyle.Classic;
         // Text is only moved off the old default. A text style the person picked themselves
-        // survives the switch; for example, Cleaner turns Regular into Medium.
-        var oldPlain = cleaner ? TextStyle.Regular : TextStyle.Medium;
-        var newPlain = cleaner ? TextStyle.Medium : TextStyle.Regular;
+        // survives the switch; for example, Classic turns Outlined into Plain.
+        var oldPlain = cleaner ? TextStyle.Outlined : TextStyle.Plain;
+        var newPlain = cleaner ? TextStyle.Plain : TextStyle.Outlined;
         foreach (var tool in Enum.GetValues<EditorTool>().Where(HasPencil))
         {
             var s = For(tool);
             // Every HasPencil tool gets its stroke weight reset, including filled rectangles, text
             // and counters.
-            s.LineStyle = cleaner ? LineStyle.Regular : LineStyle.Medium;
+            s.LineStyle = cleaner ? LineStyle.Solid : LineStyle.Pencil;
             if (tool == EditorTool.Text && s.TextStyle == oldPlain) s.TextStyle = newPlain;
         }
         _appliedDrawing = drawing.ToString();

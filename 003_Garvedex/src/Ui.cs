@@ -6,6 +6,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Shape = System.Windows.Shapes.Shape;
 
 // the tiny shared pieces every page uses, so no screen re-draws its own buttons
 namespace Garvedex;

@@ -223,7 +223,7 @@ public sealed class VideoEditorWindow : Window
         // A unique folder per edit, so two edits never share a working file.
         var folder = System.IO.Path.Combine(AppPaths.Temporary, "Edit " + Guid.NewGuid().ToString("N"));
         var edit = CurrentEdit();
-        var compress = _smaller.IsChecked == true ? VideoCompress.Smaller : VideoCompress.Unchanged;
+        var compress = _smaller.IsChecked == true ? VideoCompress.Smaller : VideoCompress.Original;
         await Run(async progress =>
         {
             // Keeps the original's extension so the swap keeps the same format.
@@ -262,7 +262,7 @@ public sealed class VideoEditorWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         // Values are read before Run disables the window.
         var edit = CurrentEdit();
-        var compress = _smaller.IsChecked == true ? VideoCompress.Smaller : VideoCompress.Unchanged;
+        var compress = _smaller.IsChecked == true ? VideoCompress.Smaller : VideoCompress.Original;
         var target = dialog.FileName;
         await Run(progress => VideoTools.Export(_item.HistoryPath, target, edit, compress, progress),
             L.T("Saved", "Сохранено"), L.T("Could not edit the video", "Не удалось обработать видео"));

@@ -1,0 +1,48 @@
+using System.Runtime.InteropServices;
+using Windows.Graphics.Capture;
+using Windows.Graphics.DirectX.Direct3D11;
+
+namespace Garvedex;
+
+internal static partial class Direct3DInterop
+{
+    [DllImport("d3d11.dll", ExactSpelling = true)]
+    private static extern int D3D11CreateDevice(nint adapter, int driverType, nint software, uint flags,
+        nint featureLevels, uint featureLevelCount, uint sdkVersion, out nint device, out int featureLevel,
+        out nint context);
+
+    private static readonly Guid DxgiDevice = new("54EC77FA-1377-44E6-8C32-88FD5F44C84C");
+
+    /// <summary>A hardware D3D11 device with BGRA support, as WinRT's capture and encoding take it.</summary>
+    public static IDirect3DDevice CreateDevice()
+    {
+        const int Hardware = 1;
+        const uint BgraSupport = 0x20, SdkVersion = 7;
+        Marshal.ThrowExceptionForHR(D3D11CreateDevice(0, Hardware, 0, BgraSupport, 0, 0, SdkVersion,
+            out var device, out _, out var context));
+        Marshal.Release(context);
+        try
+        {
+            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(device, in DxgiDevice, out var dxgi));
+            try { return DeviceFrom(dxgi); }
+            finally { Marshal.Release(dxgi); }
+        }
+        finally { Marshal.Release(device); }
+    }
+
+    /// <summary>
+    /// IGraphicsCaptureItemInterop's CreateForWindow (slot 3) or CreateForMonitor (slot 4), past
+    /// IUnknown's three: the capture item for that window or monitor.
+    /// </summary>
+    private static unsafe GraphicsCaptureItem Item(int slot, nint handle)
+    {
+        var factory = WinRT.ActivationFactory.Get("Windows.Graphics.Capture.GraphicsCaptureItem", CaptureItemInterop);
+        var self = factory.ThisPtr;
+        var iid = CaptureItem;
+        nint result;
+        var create = (delegate* unmanaged[Stdcall]<nint, nint, Guid*, nint*, int>)(*(void***)self)[slot];
+        Marshal.ThrowExceptionForHR(create(self, handle, &iid, &result));
+        try { return GraphicsCaptureItem.FromAbi(result); }
+        finally { Marshal.Release(result); }
+    }
+}

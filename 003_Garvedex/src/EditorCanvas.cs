@@ -7,7 +7,7 @@ namespace Garvedex;
 
 /// <summary>The editor's drawing surface: renders the picture, the marks and the selection, and turns mouse
 /// input into annotation and picture edits.</summary>
-public sealed class EditorCanvas : FrameworkElement
+public sealed partial class EditorCanvas : FrameworkElement
 {
     readonly VisualCollection _visuals;
     readonly EditorSession _session;
@@ -74,7 +74,7 @@ public sealed class EditorCanvas : FrameworkElement
             // until release.
             if (_gesture is Gesture.None) _heldCanvas = null;
             else _heldCanvas ??= canvasBox;
-            return _heldCanvas.Value;
+            return _heldCanvas ?? canvasBox;
         }
     }
 

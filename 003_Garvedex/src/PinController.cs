@@ -31,11 +31,12 @@ public sealed class PinController
             // removed from the list by hand because Close does not raise ClosedByUser.
             if (_pins.FirstOrDefault(p => p.Item.Id == item.Id) is { } old)
             {
-                _places[item.Id] = new Box(old.Left, old.Top, 0, 0);
+                _places[item.Id] = Screens.FrameOf(new System.Windows.Interop.WindowInteropHelper(old).Handle);
                 _pins.Remove(old);
                 old.Close();
             }
-            PinWindow pin = new PinWindow(item, img, near);
+            // A capture pinned again comes back where its last pin stood, unless told otherwise.
+            PinWindow pin = new PinWindow(item, img, near ?? (_places.TryGetValue(item.Id, out var place) ? place : null));
             pin.ClosedByUser += p => _pins.Remove(p);
             _pins.Add(pin);
             pin.Show();

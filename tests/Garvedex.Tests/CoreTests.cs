@@ -194,3 +194,21 @@ public class NamingTests
         Assert.Contains("Window: Book1", SmartTitle.Request("Excel", "Book1", "text"));
     }
 }
+
+public class AudioAlignmentTests
+{
+    static TimeSpan Ms(double ms) => TimeSpan.FromMilliseconds(ms);
+
+    [Fact]
+    public void SoundIsPaddedDroppedOrLeftToKeepStepWithTheClock()
+    {
+        // In step: the chunk begins where the buffered sound ends.
+        Assert.Equal((TimeSpan.Zero, false), AudioAlignment.Decide(Ms(300), Ms(1300), Ms(1000)));
+        // A source that fell silent: the gap is filled with silence.
+        Assert.Equal((Ms(200), false), AudioAlignment.Decide(Ms(100), Ms(1300), Ms(1000)));
+        // A late chunk that would push everything after it late is dropped.
+        Assert.True(AudioAlignment.Decide(Ms(300), Ms(1100), Ms(1000)).drop);
+        // A few milliseconds of drift either way are left alone.
+        Assert.Equal((TimeSpan.Zero, false), AudioAlignment.Decide(Ms(300), Ms(1310), Ms(1000)));
+    }
+}

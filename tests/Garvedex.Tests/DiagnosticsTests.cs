@@ -1,9 +1,57 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Zentanix.Diagnostics;
 
 namespace Garvedex.Tests;
 
 public class LogTests
 {
+    [Fact]
+    public async Task ErrorReportsGoOnlyWithConsentAndAtMostThreeOfAKind()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var bodies = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await http.GetContextAsync(); } catch (Exception) { return; }
+                Stream body = context.Request.InputStream;
+                if (context.Request.Headers["Content-Encoding"] == "gzip") body = new GZipStream(body, CompressionMode.Decompress);
+                var text = await new StreamReader(body).ReadToEndAsync();
+                lock (bodies) bodies.Add(text);
+                context.Response.StatusCode = 200;
+                context.Response.Close();
+            }
+        });
+
+        var allowed = false;
+        ErrorReports.Start($"http://key@127.0.0.1:{port}/1", "test", () => allowed, text => text.Contains("situation"));
+        Log.Error("consent-probe refused");
+        ErrorReports.Flush();
+        allowed = true;
+        Log.Error("consent-probe situation");
+        for (var i = 0; i < 5; i++) Log.Error($"consent-probe allowed {i}");
+        ErrorReports.Flush();
+        await Task.Delay(500);
+        lock (bodies)
+        {
+            var all = string.Join("\n", bodies);
+            Assert.DoesNotContain("consent-probe refused", all);
+            Assert.DoesNotContain("consent-probe situation", all);
+            Assert.Equal(3, Enumerable.Range(0, 5).Count(i => all.Contains($"consent-probe allowed {i}")));
+        }
+    }
+
     [Fact]
     public void WritesTimestampedLinesRaisesLineAndRollsAtMaxSize()
     {

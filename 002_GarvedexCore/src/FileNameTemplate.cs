@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace Garvedex.Core;
 
@@ -26,13 +27,16 @@ public static class FileNameTemplate
     public static string Render(string template, Context context)
     {
         var local = TimeZoneInfo.ConvertTime(context.date, context.zone);
-        var name = template
-            .Replace("{title}", context.title ?? "", StringComparison.OrdinalIgnoreCase)
-            .Replace("{app}", context.app ?? "", StringComparison.OrdinalIgnoreCase)
-            .Replace("{window}", context.window ?? "", StringComparison.OrdinalIgnoreCase)
-            .Replace("{date}", local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("{time}", local.ToString("HH.mm.ss", CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("{counter}", context.counter.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+        // Each token of the template is filled once, so token text inside a value stays as it is.
+        var name = Regex.Replace(template, @"\{(title|app|window|date|time|counter)\}", token => token.Groups[1].Value.ToLowerInvariant() switch
+        {
+            "title" => context.title ?? "",
+            "app" => context.app ?? "",
+            "window" => context.window ?? "",
+            "date" => local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            "time" => local.ToString("HH.mm.ss", CultureInfo.InvariantCulture),
+            _ => context.counter.ToString(CultureInfo.InvariantCulture),
+        }, RegexOptions.IgnoreCase);
         var safe = Safe(name);
         return safe.Length == 0 ? "Screenshot" : safe;
     }

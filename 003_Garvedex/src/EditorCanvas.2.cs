@@ -41,7 +41,9 @@ public sealed partial class EditorCanvas
                 }
                 break;
             case Gesture.Stroke stroke:
-                session.Commit(session.Document, L.T("Stroke", "Штрих"), stroke.Before);
+                // A click without a drag leaves one point, which draws nothing.
+                if (stroke.Points.Count < 2) { session.Preview(stroke.Before); session.NotifyState(); }
+                else session.Commit(session.Document, L.T("Stroke", "Штрих"), stroke.Before);
                 break;
             case Gesture.Moving move:
                 if (move.Moved) session.Commit(session.Document, L.T("Move", "Перемещение"), move.Before);

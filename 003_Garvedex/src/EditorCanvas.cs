@@ -216,7 +216,9 @@ public sealed partial class EditorCanvas : FrameworkElement
     protected override void OnMouseDown(MouseButtonEventArgs e)
     {
         if (e.ChangedButton != MouseButton.Left) return;
-        Focus();
+        // With a text field open the focus stays on it, so the press below still sees the typing;
+        // FinishText focuses the canvas itself.
+        if (_textBox is null) Focus();
         var p = Pixel(e.GetPosition(this));
         var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
         var alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);

@@ -113,9 +113,9 @@ public static class Program
                 await server.WaitForConnectionAsync();
                 using StreamReader r = new StreamReader(server);
                 string text = await r.ReadToEndAsync();
+                // An empty list is handed on too: a bare second launch still has to be answered.
                 string[] paths = text.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-                if (paths.Length > 0)
-                    Toast.Run(() => handle(paths));
+                Toast.Run(() => handle(paths));
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException)
             {

@@ -97,8 +97,9 @@ public static class Screens
             ? new Box(r.Left, r.Top, r.Width, r.Height)
             : default;
 
-    /// <summary>Keeps the window's top-left where <paramref name="where"/> says, in physical
-    /// pixels, asked again whenever its size settles or changes.</summary>
+    /// <summary>Puts the window's top-left where <paramref name="where"/> says, in physical
+    /// pixels, asked again whenever its size settles or changes until it is first shown laid out;
+    /// from then on it stays where the user puts it.</summary>
     public static void PlaceOn(Window window, Func<(double Left, double Top)> where)
     {
         void Put()
@@ -108,8 +109,10 @@ public static class Screens
             var (x, y) = where();
             SetWindowPos(hwnd, 0, (int)Math.Round(x), (int)Math.Round(y), 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         }
+        void Resized(object sender, SizeChangedEventArgs e) => Put();
         window.SourceInitialized += (_, _) => Put();
-        window.SizeChanged += (_, _) => Put();
+        window.SizeChanged += Resized;
+        window.ContentRendered += (_, _) => window.SizeChanged -= Resized;
         Put();
     }
 

@@ -12,9 +12,11 @@ internal static partial class Direct3DInterop
         out nint context);
 
     private static readonly Guid DxgiDevice = new("54EC77FA-1377-44E6-8C32-88FD5F44C84C");
+    private static readonly Guid Multithread = new("9B7E4E00-342C-4106-A19F-4F2704F689F0");
 
-    /// <summary>A hardware D3D11 device with BGRA support, as WinRT's capture and encoding take it.</summary>
-    public static IDirect3DDevice CreateDevice()
+    /// <summary>A hardware D3D11 device with BGRA support, as WinRT's capture and encoding take it,
+    /// protected for use from several threads: the frame pool's and the encoder's use it at once.</summary>
+    public static unsafe IDirect3DDevice CreateDevice()
     {
         const int Hardware = 1;
         const uint BgraSupport = 0x20, SdkVersion = 7;
@@ -23,6 +25,11 @@ internal static partial class Direct3DInterop
         Marshal.Release(context);
         try
         {
+            // ID3D10Multithread's SetMultithreadProtected (slot 5, past IUnknown's three, Enter and
+            // Leave), turned on.
+            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(device, in Multithread, out var multithread));
+            try { ((delegate* unmanaged[Stdcall]<nint, int, int>)(*(void***)multithread)[5])(multithread, 1); }
+            finally { Marshal.Release(multithread); }
             Marshal.ThrowExceptionForHR(Marshal.QueryInterface(device, in DxgiDevice, out var dxgi));
             try { return DeviceFrom(dxgi); }
             finally { Marshal.Release(dxgi); }

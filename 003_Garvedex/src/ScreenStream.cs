@@ -39,7 +39,7 @@ public sealed class ScreenStream : IDisposable
     IRandomAccessStream? _output;
     Task? _transcode;
     (VideoFrame Frame, TimeSpan Time)? _next;
-    TimeSpan? _lastTime;
+    TimeSpan? _due, _stoppedAt;
     TimeSpan _pausedFor, _pausedAt;
     bool _paused, _stopping;
     long _audioChunks;
@@ -156,8 +156,11 @@ public sealed class ScreenStream : IDisposable
         if (frame is null || _device is null || Clock() is not { } now) return;
         lock (_gate)
         {
-            if (_stopping || (_lastTime is { } last && now - last < _interval)) return;
-            _lastTime = now;
+            if (_stopping || now < _due) return;
+            // The due time moves on by one interval, so a frame a little early for it is made up by
+            // the next one; when the frames fall behind, it catches up to the clock.
+            var due = (_due ?? now) + _interval;
+            _due = due > now ? due : now + _interval;
         }
         var content = frame.ContentSize;
         var bounds = _crop ?? new BitmapBounds { Width = _width, Height = _height };
@@ -201,14 +204,19 @@ public sealed class ScreenStream : IDisposable
         }
     }
 
-    /// <summary>The next 20 ms of sound, once the clock is past it by the mix's latency; null once
-    /// stopping.</summary>
+    /// <summary>The next 20 ms of sound, once the clock is past it by the mix's latency; once
+    /// stopping, at once up to where the clock stood at the stop, then null.</summary>
     MediaStreamSample? NextAudio()
     {
         var start = AudioMix.Chunk * _audioChunks;
         while (true)
         {
-            lock (_gate) if (_stopping) return null;
+            lock (_gate)
+                if (_stopping)
+                {
+                    if (start + AudioMix.Chunk <= _stoppedAt) break;
+                    return null;
+                }
             if (Clock() is { } now && now >= start + AudioMix.Chunk + AudioMix.Latency) break;
             Thread.Sleep(5);
         }
@@ -236,7 +244,7 @@ public sealed class ScreenStream : IDisposable
             _paused = false;
             _pausedFor += _watch.Elapsed - _pausedAt;
             // The first frame after a pause is taken at once.
-            _lastTime = null;
+            _due = null;
         }
     }
 
@@ -244,7 +252,12 @@ public sealed class ScreenStream : IDisposable
     /// <exception cref="InvalidOperationException">The file could not be finished.</exception>
     public async Task Stop()
     {
-        lock (_gate) _stopping = true;
+        lock (_gate)
+        {
+            _stopping = true;
+            // The sound that the mix's latency still holds is served up to here.
+            _stoppedAt = (_paused ? _pausedAt : _watch.Elapsed) - _pausedFor;
+        }
         _arrived.Set();
         _session?.Dispose();
         _session = null;

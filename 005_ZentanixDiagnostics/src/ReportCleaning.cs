@@ -26,10 +26,18 @@ public static partial class ReportCleaning
     {
         // Cleared on the event as well as in the options.
         e.ServerName = null;
+        // A message without an exception, and the text sent beside an exception, name them too.
+        if (e.Message is { } message)
+        {
+            message.Message = Clean(message.Message);
+            message.Formatted = Clean(message.Formatted);
+        }
+        foreach (var (key, value) in e.Extra.ToList())
+            if (value is string text) e.SetExtra(key, WithoutUserPaths(text));
         // The wording is what gets grouped, so the machine's name has to be out of it.
         foreach (var exception in e.SentryExceptions ?? [])
         {
-            exception.Value = null;
+            exception.Value = Clean(exception.Value);
             Clean(exception.Stacktrace);
         }
         foreach (var thread in e.SentryThreads ?? [])

@@ -117,7 +117,13 @@ public class ReportTests
             ReportCleaning.WithoutUserPaths(@"C:\Users\someone\app\x.dll and C:\Users\Public\y"));
         var evt = new Sentry.SentryEvent();
         evt.Modules[@"D:/users/ann/m.dll"] = "1.0";
+        evt.Message = @"No C:\Users\ann\a.png";
+        evt.SetExtra("what", @"Lost C:\Users\ann\b.png");
+        evt.SentryExceptions = [new Sentry.Protocol.SentryException { Value = @"Denied C:\Users\ann\c" }];
         ReportCleaning.Clean(evt);
         Assert.Equal("1.0", evt.Modules["~/m.dll"]);
+        Assert.Equal(@"No ~\a.png", evt.Message?.Message);
+        Assert.Equal(@"Lost ~\b.png", evt.Extra["what"]);
+        Assert.Equal(@"Denied ~\c", evt.SentryExceptions.Single().Value);
     }
 }

@@ -5,6 +5,6 @@ namespace Garvedex.Core;
 /// </summary>
 public static class TextStyles
 {
-    /// <summary>True for styles whose outline follows the text shape.</summary>
+    /// <summary>True for styles drawn on a plate behind the text.</summary>
     public static bool HasPlate(this TextStyle s) => s is TextStyle.Background or TextStyle.Pill or TextStyle.Light or TextStyle.Framed;
 }

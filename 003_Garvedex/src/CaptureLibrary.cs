@@ -555,7 +555,7 @@ public sealed class CaptureLibrary
         });
         // A save that finished in the meantime wrote a file under the old name; that file is
         // renamed too.
-        if (renamed is null && item.Record.SavedFile is { } saved && saved != oldSaved
+        if (item.Record.SavedFile is { } saved && saved != oldSaved && saved != renamed
             && await Renamed(saved, item.Record with { Title = current.Title }, title) is { } now2 && now2 != saved)
             item = await RecordChanged(item, r => r.SavedFile == saved ? r with { SavedFile = now2 } : r);
 

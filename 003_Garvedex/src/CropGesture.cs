@@ -121,8 +121,8 @@ internal abstract record CropGesture
         // Centring can push the sides past the bounds. Update passes the result through Fitted
         // afterwards.
         var x = r.MidX - width / 2;
-        // Pinned to the edge that stays.
-        var y = h == Handle.Top ? Math.Min(p.Y, r.Bottom) : r.Y;
+        // Pinned to the edge that stays, or to the pointer once it has crossed that edge.
+        var y = h == Handle.Top ? Math.Min(p.Y, r.Bottom) : Math.Min(p.Y, r.Y);
         return new Box(x, y, width, height);
     }
 
@@ -131,7 +131,7 @@ internal abstract record CropGesture
     {
         var width = h == Handle.Left ? Math.Abs(r.Right - p.X) : Math.Abs(p.X - r.X);
         var height = width / ratio;
-        var x = h == Handle.Left ? Math.Min(p.X, r.Right) : r.X;
+        var x = h == Handle.Left ? Math.Min(p.X, r.Right) : Math.Min(p.X, r.X);
         return new Box(x, r.MidY - height / 2, width, height);
     }
 

@@ -163,7 +163,9 @@ public sealed partial class ScrollingSession
                     var late = await CaptureGrab.GrabSettledAsync(_rect, step);
                     if (!_running || late is null) break;
                     last = late;
-                    Handle(await Task.Run(() => _stitcher.Add(late)));
+                    try { Handle(await Task.Run(() => _stitcher.Add(late))); }
+                    // Full memory here too keeps what is already captured.
+                    catch (OutOfMemoryException) { Finish(true, false); break; }
                 }
             }
         }

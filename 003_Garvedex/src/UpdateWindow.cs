@@ -170,6 +170,8 @@ public sealed class UpdateWindow : Window
                     "Идёт снимок или запись. Закончи их и нажми ещё раз."));
             return;
         }
+        // Off while the installer starts, so a second press does not start it twice.
+        _buttons.IsEnabled = false;
         try
         {
             await _client.StartInstallerAsync(file, _update);
@@ -178,7 +180,8 @@ public sealed class UpdateWindow : Window
             || ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception)
         {
             Log.Error("The installer did not start", ex);
-            // The buttons stay, so the user can press Update and restart again.
+            // The buttons stay, and work again, so the user can press Update and restart again.
+            _buttons.IsEnabled = true;
             Say(L.T("The installer did not start. Nothing was changed.", "Установщик не запустился. Ничего не изменилось."));
             return;
         }

@@ -114,7 +114,7 @@ namespace Garvedex
             profile.Video.Bitrate = (uint)Math.Clamp(width * height * 30 * (compress == VideoCompress.Smaller ? 0.05 : 0.12), 500_000, 60_000_000);
             if (!edit.IncludesAudio) profile.Audio = null;
 
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(target)));
 
             // The video is written under a temporary name ending in .mp4 and then moved
             // into place as a whole.

@@ -26,7 +26,7 @@ public static partial class ReportCleaning
     {
         // Cleared on the event as well as in the options.
         e.ServerName = null;
-        // A message without an exception, and the text sent beside an exception, name them too.
+        // A message without an exception, and the text sent beside an exception, name user folders too.
         if (e.Message is { } message)
         {
             message.Message = Clean(message.Message);

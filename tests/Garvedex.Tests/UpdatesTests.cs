@@ -52,7 +52,7 @@ public class UpdatesTests
         new(Feed, "1.2.0", 3, folder, handler = new Answering(answer))
         {
             Keys = [_key.Public], Arch = "arm64", OsBuild = 22631,
-            Delay = (_, _) => Task.CompletedTask, Stall = TimeSpan.FromMilliseconds(200),
+            Delay = (_, _) => Task.CompletedTask, Stall = TimeSpan.FromSeconds(3),
         };
 
     static string Xml(UpdateItem i) => $"""

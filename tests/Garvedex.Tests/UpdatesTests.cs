@@ -125,7 +125,11 @@ public class UpdatesTests
         Assert.Equal(2, calls);
         Assert.Equal(path, await client.DownloadInstallerAsync(Item()));
         Assert.Equal(2, calls);
-        await Task.Delay(100);
+        for (int wait = 0; wait < 50; wait++)
+        {
+            lock (progress) if (progress.Contains(1.0)) break;
+            await Task.Delay(100);
+        }
         lock (progress) Assert.Equal(1.0, progress.Max());
     }
 

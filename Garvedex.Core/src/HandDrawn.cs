@@ -61,11 +61,11 @@ public static class HandDrawn
         // the last point would have a bend of its own and drift off
         // the start).
         double bends = Math.Floor(random.Next(2.0, 3.99));
-        double length = path.Count * 3.0;
+        double length = path.Count * PencilPaths.Spacing;
         // Whole cycles, so ripple and chatter also close: 69 samples (207 pt) give 9 ripples and
         // 15 chatters.
-        double tracer = Math.Max(Math.Round(length / RippleLength), 1);
-        double finer = Math.Max(Math.Round(length / FineLength), 1);
+        double ripples = Math.Max(Math.Round(length / RippleLength), 1);
+        double chatters = Math.Max(Math.Round(length / FineLength), 1);
         var traced = new List<Pt>(path.Count);
         for (int i = 0; i < path.Count; i++)
         {
@@ -73,8 +73,8 @@ public static class HandDrawn
             // repeat the first.
             double angle = (double)i / path.Count * Math.PI * 2;
             double offset = bendAmplitude * Math.Sin(angle * bends + bendPhase)
-                          + rippleAmplitude * Math.Sin(angle * tracer + ripplePhase)
-                          + rippleAmplitude * FineShare * Math.Sin(angle * finer + finePhase);
+                          + rippleAmplitude * Math.Sin(angle * ripples + ripplePhase)
+                          + rippleAmplitude * FineShare * Math.Sin(angle * chatters + finePhase);
             traced.Add(path[i].Offset(offset));
         }
         return traced;

@@ -78,23 +78,23 @@ public static class InkStrokes
     {
         var path = Samples(points);
         double segments = Math.Max(path.Count - 1, 1);
-        double length = segments * 3;
+        double length = segments * PencilPaths.Spacing;
         // Samples lie 3 pt apart, so length is in pt; a 200 pt path bends up to 2.4 pt either way.
         double contour = random.Next(-1, 1) * Math.Min(length * 0.012, 4);
         double wobble = Math.Min(length * 0.003, 1) + w * 0.06;
         double phase = random.Next(0, Math.PI * 2);
         double rate = random.Next(1.2, 2.2);
-        var rings = new List<Sample>(path.Count);
+        var trembled = new List<Sample>(path.Count);
         for (int i = 0; i < path.Count; i++)
         {
             // Runs 0 to π along the path, so the bend is zero at both ends; the wobble makes 1.2
             // to 2.2 cycles.
-            double set = Math.PI * i / segments;
-            double bend = contour * Math.Sin(set)
-                        + wobble * Math.Sin(set * 2 * rate + phase);
-            rings.Add(new Sample(path[i].Offset(bend), path[i].N));
+            double angle = Math.PI * i / segments;
+            double bend = contour * Math.Sin(angle)
+                        + wobble * Math.Sin(angle * 2 * rate + phase);
+            trembled.Add(new Sample(path[i].Offset(bend), path[i].N));
         }
-        return rings;
+        return trembled;
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public static class InkStrokes
         if (line.Count <= 8) return line;
         double segments = line.Count - 1;
         // A 300 pt line at width 2 lifts min(10.5, 3) = 3 pt.
-        double lift = Math.Min(segments * 3 * FlickLength, w * FlickLift);
+        double lift = Math.Min(segments * PencilPaths.Spacing * FlickLength, w * FlickLift);
         // The sign is set against the middle normal, so the flick turns the same way on screen
         // whichever end the line starts from.
         double direction = line[line.Count / 2].N.Y > 0 ? -1 : 1;
@@ -128,7 +128,7 @@ public static class InkStrokes
     /// </summary>
     public static List<Sample> Samples(IReadOnlyList<Pt> points)
     {
-        const double Pitch = 3;
+        const double Pitch = PencilPaths.Spacing;
         double phase = 0;
         var walk = new List<Pt>();
         for (int i = 0; i + 1 < points.Count; i++)

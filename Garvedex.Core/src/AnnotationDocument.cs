@@ -11,9 +11,6 @@ public sealed record AnnotationDocument(double ImageW, double ImageH)
 {
     public const int FormatVersion = 1;
 
-    public double ImageW { get; init; } = ImageW;
-    public double ImageH { get; init; } = ImageH;
-
     /// <summary>Picture-space crop; null until one is applied. Metadata — the base
     /// image and the raster edits stay full size, and this is all that moves.</summary>
     public Box? Crop { get; init; }

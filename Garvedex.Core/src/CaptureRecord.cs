@@ -33,26 +33,26 @@ public sealed record CaptureRecord(
     public static CaptureRecord Read(byte[] data)
     {
         // A value that is present but not a string throws rather than reading as absent.
-        string? S(JsonNode? n) => n?.GetValue<string?>();
+        string? Text(JsonNode? n) => n?.GetValue<string?>();
         // Anything but a JSON object is rejected. Each required field that is missing throws a
         // FormatException naming it.
         var o = JsonNode.Parse(data) as JsonObject ?? throw new FormatException("Not a record");
         return new CaptureRecord(
-            Guid.Parse(S(o["id"]) ?? throw new FormatException("No id")),
-            DateTimeOffset.Parse(S(o["date"]) ?? throw new FormatException("No date"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
-            S(o["mode"]) ?? throw new FormatException("No mode"),
+            Guid.Parse(Text(o["id"]) ?? throw new FormatException("No id")),
+            DateTimeOffset.Parse(Text(o["date"]) ?? throw new FormatException("No date"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+            Text(o["mode"]) ?? throw new FormatException("No mode"),
             o["pixelWidth"]?.GetValue<int>() ?? throw new FormatException("No width"),
             o["pixelHeight"]?.GetValue<int>() ?? throw new FormatException("No height"),
             o["scale"]?.GetValue<double>() ?? throw new FormatException("No scale"))
         {
             // Optional fields that are absent read as null.
-            AppName = S(o["appName"]),
-            WindowTitle = S(o["windowTitle"]),
-            SavedFile = S(o["savedFile"]),
-            SourceName = S(o["sourceName"]),
-            FileName = S(o["fileName"]),
+            AppName = Text(o["appName"]),
+            WindowTitle = Text(o["windowTitle"]),
+            SavedFile = Text(o["savedFile"]),
+            SourceName = Text(o["sourceName"]),
+            FileName = Text(o["fileName"]),
             Duration = o["duration"]?.GetValue<double>(),
-            Title = S(o["title"])
+            Title = Text(o["title"])
         };
     }
 
@@ -71,13 +71,13 @@ public sealed record CaptureRecord(
         };
         // Null optional values are left out rather than written as null, and Read turns them back
         // into null.
-        void S(string key, string? value) { if (value != null) o[key] = value; }
-        S("appName", AppName);
-        S("windowTitle", WindowTitle);
-        S("savedFile", SavedFile);
-        S("sourceName", SourceName);
-        S("fileName", FileName);
-        S("title", Title);
+        void Put(string key, string? value) { if (value != null) o[key] = value; }
+        Put("appName", AppName);
+        Put("windowTitle", WindowTitle);
+        Put("savedFile", SavedFile);
+        Put("sourceName", SourceName);
+        Put("fileName", FileName);
+        Put("title", Title);
         if (Duration is { } du) o["duration"] = du;
         return JsonSerializer.SerializeToUtf8Bytes(o, new JsonSerializerOptions { WriteIndented = true });
     }

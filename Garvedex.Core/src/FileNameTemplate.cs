@@ -6,10 +6,10 @@ namespace Garvedex.Core;
 /// <summary>File names from the template in Settings, such as "{title} {date} at {time}".</summary>
 public static class FileNameTemplate
 {
-    /// <summary>What a capture's values fill in. <paramref name="date"/> is shown in
-    /// <paramref name="zone"/>.</summary>
-    public sealed record Context(DateTimeOffset date, TimeZoneInfo zone, string? app, string? window,
-        string? title, int counter);
+    /// <summary>What a capture's values fill in. <paramref name="Date"/> is shown in
+    /// <paramref name="Zone"/>.</summary>
+    public sealed record Context(DateTimeOffset Date, TimeZoneInfo Zone, string? App, string? Window,
+        string? Title, int Counter);
 
     /// <summary>Every token a template may hold.</summary>
     public static readonly IReadOnlyList<string> Tokens = ["{title}", "{app}", "{window}", "{date}", "{time}", "{counter}"];
@@ -26,16 +26,16 @@ public static class FileNameTemplate
     /// value drops out with its spaces; a name left empty is "Screenshot".</summary>
     public static string Render(string template, Context context)
     {
-        var local = TimeZoneInfo.ConvertTime(context.date, context.zone);
+        var local = TimeZoneInfo.ConvertTime(context.Date, context.Zone);
         // Each token of the template is filled once, so token text inside a value stays as it is.
         var name = Regex.Replace(template, @"\{(title|app|window|date|time|counter)\}", token => token.Groups[1].Value.ToLowerInvariant() switch
         {
-            "title" => context.title ?? "",
-            "app" => context.app ?? "",
-            "window" => context.window ?? "",
+            "title" => context.Title ?? "",
+            "app" => context.App ?? "",
+            "window" => context.Window ?? "",
             "date" => local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             "time" => local.ToString("HH.mm.ss", CultureInfo.InvariantCulture),
-            _ => context.counter.ToString(CultureInfo.InvariantCulture),
+            _ => context.Counter.ToString(CultureInfo.InvariantCulture),
         }, RegexOptions.IgnoreCase);
         var safe = Safe(name);
         return safe.Length == 0 ? "Screenshot" : safe;

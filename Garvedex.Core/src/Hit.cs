@@ -30,7 +30,7 @@ public static class Hit
 
     /// <summary>The points an arrow's line runs through, from tail to tip: the two ends, or, with a control
     /// point, the curve through it sampled in 32 segments by <c>ShapePaths.CurvePoint</c>.</summary>
-    public static List<Pt> ArrowLine(Pt @from, Pt to, Pt? control)
+    public static List<Pt> ArrowLine(Pt from, Pt to, Pt? control)
     {
         if (control is not { } mid) return [from, to];
         var line = new List<Pt>();

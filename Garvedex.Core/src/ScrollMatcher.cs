@@ -360,11 +360,11 @@ public static class ScrollMatcher
             float row = 0;
             for (int block = 0; block < blocks; block++)
             {
-                float sure = p.Profile[below + block];
-                float across = p.Profile[below + blocks + block];
+                float first = p.Profile[below + block];
+                float next = p.Profile[below + blocks + block];
                 // A linear blend: at fraction 0.25 a block is compared with 0.75 of the first row
                 // plus 0.25 of the next.
-                row += Math.Abs(c.Profile[current + block] - (sure + (across - sure) * fraction));
+                row += Math.Abs(c.Profile[current + block] - (first + (next - first) * fraction));
             }
             // Each row adds its mean block difference, then the rows are averaged.
             cost += row / blocks;

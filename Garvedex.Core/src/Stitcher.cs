@@ -66,16 +66,16 @@ public sealed class Stitcher
 
     private (int Top, int Fixed)? Place(FrameRows rows, Placed known)
     {
-        var (h, bottom) = ScrollMatcher.StaticEdges(known.Rows, rows);
-        var share = _footer ?? bottom;
-        switch (ScrollMatcher.Match(known.Rows, rows, h, share))
+        var (top, bottom) = ScrollMatcher.StaticEdges(known.Rows, rows);
+        var footer = _footer ?? bottom;
+        switch (ScrollMatcher.Match(known.Rows, rows, top, footer))
         {
-            case ScrollMatch.Unchanged: return (known.Top, share);
+            case ScrollMatch.Unchanged: return (known.Top, footer);
             // They scrolled down, so this frame sits lower on the page.
-            case ScrollMatch.Moved m: return (known.Top + m.Rows, share);
+            case ScrollMatch.Moved m: return (known.Top + m.Rows, footer);
         }
         // They scrolled back up, so this frame sits higher on the page.
-        if (ScrollMatcher.Match(rows, known.Rows, h, share) is ScrollMatch.Moved up) return (known.Top - up.Rows, share);
+        if (ScrollMatcher.Match(rows, known.Rows, top, footer) is ScrollMatch.Moved up) return (known.Top - up.Rows, footer);
         return null;
     }
 

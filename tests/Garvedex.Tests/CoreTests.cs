@@ -176,9 +176,9 @@ public class NamingTests
         Assert.Equal("Quarterly plan 2026-05-01 at 14.03.09", FileNameTemplate.Render("{title} {date} at {time}", Sample));
         Assert.Equal("Notepad 7", FileNameTemplate.Render("{app} {counter}", Sample));
         // Token text inside a value is the value's own, not filled in.
-        Assert.Equal("notes {counter} {date}.txt - Notepad", FileNameTemplate.Render("{window}", Sample with { window = "notes {counter} {date}.txt - Notepad", counter = 42 }));
-        Assert.Equal("Shot 2026-05-01", FileNameTemplate.Render("Shot {title} {DATE}", Sample with { title = null }));
-        Assert.Equal("Screenshot", FileNameTemplate.Render("{title}...", Sample with { title = null }));
+        Assert.Equal("notes {counter} {date}.txt - Notepad", FileNameTemplate.Render("{window}", Sample with { Window = "notes {counter} {date}.txt - Notepad", Counter = 42 }));
+        Assert.Equal("Shot 2026-05-01", FileNameTemplate.Render("Shot {title} {DATE}", Sample with { Title = null }));
+        Assert.Equal("Screenshot", FileNameTemplate.Render("{title}...", Sample with { Title = null }));
         Assert.True(FileNameTemplate.NamesByContent("{Title} x"));
         Assert.False(FileNameTemplate.UsesCounter("{title} {date}"));
         Assert.Equal("a (3).png", FileNameTemplate.UniqueFileName("a", "", "png", n => n is "a.png" or "a (2).png"));

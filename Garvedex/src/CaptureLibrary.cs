@@ -665,7 +665,7 @@ public sealed class CaptureLibrary
         var bytes = await Task.Run(() => Images.Encode(save, ImageFormat.Png));
         // The date is the moment of import, and the mode is "import". No app or window is
         // recorded.
-        var record = new CaptureRecord(Guid.NewGuid(), DateTimeOffset.Now, "import",
+        var record = new CaptureRecord(Guid.NewGuid(), DateTimeOffset.Now, CaptureRecord.ImportMode,
             save.PixelWidth, save.PixelHeight, scale)
             { SourceName = name };
         // Imports are not named by content, copied or saved; they only enter history and become
@@ -816,7 +816,7 @@ public sealed class CaptureLibrary
     {
         // Recordings are stored at scale 1, so they never get a scale suffix; FileName keeps the
         // source file's extension.
-        var record = new CaptureRecord(Guid.NewGuid(), date ?? DateTimeOffset.Now, "recording",
+        var record = new CaptureRecord(Guid.NewGuid(), date ?? DateTimeOffset.Now, CaptureRecord.RecordingMode,
             width, height, 1) { AppName = app, WindowTitle = window, SourceName = sourceName,
             FileName = "capture" + Path.GetExtension(file), Duration = duration };
         // The store moves the file next to the capture's record.

@@ -51,7 +51,7 @@ public sealed class ClickRings : IDisposable
 		{
 			Screens.MakeFloating(window, true);
 			var handle = new System.Windows.Interop.WindowInteropHelper(window).Handle;
-			Native.SetWindowLong(handle, -20 /* GWL_EXSTYLE */, Native.GetWindowLong(handle, -20) | 32); // clicks pass through
+			Native.SetWindowLong(handle, Native.GWL_EXSTYLE, Native.GetWindowLong(handle, Native.GWL_EXSTYLE) | Native.WS_EX_TRANSPARENT); // clicks pass through
 		};
 		window.Show();
 		// A 56×56 box centred on the click, 28 pixels to each side.

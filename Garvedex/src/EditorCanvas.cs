@@ -152,7 +152,7 @@ public sealed partial class EditorCanvas : FrameworkElement
     {
         // Handles on every selected annotation, and a dashed band around the marks that have no handle outline.
         var unit = 1 / _zoom;
-        var handleRadius = 5 * unit;
+        var handleRadius = CanvasMetrics.HandleRadius * unit;
         var ring = Wpf.Pen(Rgba.White, 1.5 * unit);
         var accent = Wpf.Brush(new Rgba(0.0, 0.47, 0.83, 1));
         foreach (var id in _session.Selection)
@@ -176,9 +176,9 @@ public sealed partial class EditorCanvas : FrameworkElement
         if (_session.PendingCrop is not { } r) return;
         var unit = 1 / _zoom;
         // The part the crop throws away, shaded.
-        dc.DrawGeometry(Wpf.Brush(new Rgba(0, 0, 0, 0.55)), null,
+        dc.DrawGeometry(Wpf.Brush(new Rgba(0, 0, 0, CanvasMetrics.CropDim)), null,
             new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(Wpf.R(box)), new RectangleGeometry(Wpf.R(r))));
-        var thirds = Wpf.Pen(new Rgba(1, 1, 1, 0.45), unit);
+        var thirds = Wpf.Pen(new Rgba(1, 1, 1, CanvasMetrics.CropGrid), unit);
         for (var i = 1; i <= 2; i++)
         {
             // The rule-of-thirds lines. A crop at X 100 that is 300 wide gets lines at 200 and
@@ -189,10 +189,10 @@ public sealed partial class EditorCanvas : FrameworkElement
             dc.DrawLine(thirds, new Point(r.X, y), new Point(r.Right, y));
         }
         dc.DrawRectangle(null, Wpf.Pen(Rgba.White, 1.5 * unit), Wpf.R(r));
-        var thickness = 4 * unit;
+        var thickness = CanvasMetrics.GripThickness * unit;
         // Corner ticks are at most 22 units long and never longer than a third of the shorter
         // side, so they cannot meet on a small crop. At zoom 1 a 30 × 90 crop gets ticks of 10.
-        var length = Math.Min(22 * unit, Math.Min(r.W, r.H) / 3);
+        var length = Math.Min(CanvasMetrics.GripArm * unit, Math.Min(r.W, r.H) / 3);
         var corner = Wpf.Pen(Rgba.White, thickness, round: true);
         // Each tuple is a corner with the signs that point its ticks inward.
         foreach (var (x, y, dx, dy) in new[] { (r.X, r.Y, 1, 1), (r.Right, r.Y, -1, 1), (r.Right, r.Bottom, -1, -1), (r.X, r.Bottom, 1, -1) })
@@ -252,7 +252,7 @@ public sealed partial class EditorCanvas : FrameworkElement
                 return;
             }
             // A click off every mark only commits the typing.
-            if (Hit.Topmost(session.Document, p, Units(6)) is null)
+            if (Hit.Topmost(session.Document, p, Units(CanvasMetrics.HitTolerance)) is null)
             {
                 ReleaseMouseCapture();
                 return;
@@ -261,7 +261,7 @@ public sealed partial class EditorCanvas : FrameworkElement
         if (session.Tool == EditorTool.Crop)
         {
             // Under the crop tool every press goes to the crop, and no mark is grabbed.
-            _gesture = new Gesture.Crop(CropGesture.Begin(p, session.PendingCrop, Units(9)));
+            _gesture = new Gesture.Crop(CropGesture.Begin(p, session.PendingCrop, Units(CanvasMetrics.HandleTolerance)));
             return;
         }
         if (SelectedHandle(p) is { } selectedHandle)
@@ -269,7 +269,7 @@ public sealed partial class EditorCanvas : FrameworkElement
             _gesture = new Gesture.Resizing(selectedHandle.Id, selectedHandle.Handle, session.Document);
             return;
         }
-        var onMark = Hit.Topmost(session.Document, p, Units(6));
+        var onMark = Hit.Topmost(session.Document, p, Units(CanvasMetrics.HitTolerance));
         // A mark that the current tool may not grab counts as empty space, so the press falls
         // through to drawing.
         var annotation = onMark is not null && CanGrab(onMark, session.Tool) ? onMark : null;
@@ -328,7 +328,7 @@ public sealed partial class EditorCanvas : FrameworkElement
     {
         var session = _session;
         if (session.Tool == EditorTool.Crop) return null;
-        var outline = Units(6);
+        var outline = Units(CanvasMetrics.TextEdge);
         // Walks from the last annotation back, so among overlapping text marks the later one wins.
         foreach (var a in session.Document.Annotations.Reverse())
         {
@@ -393,7 +393,7 @@ L.T("Counter", "Счётчик")
                 // A fresh text mark takes the current text style and font size, placed a little above the click.
                 var textStyle = session.Styles.For(EditorTool.Text);
                 // Font size 20 places the origin 14 pixels above the click.
-                var at = new Pt(p.X, p.Y - session.FontSize * 0.7);
+                var at = new Pt(p.X, p.Y - session.FontSize * CanvasMetrics.TextBaseline);
                 var width = TextLayout.NewMarkWidth(at.X, session.Document.PictureRect);
                 var mark = session.Styled(new Shape.Text(at, "", session.FontSize, textStyle.TextStyle, Width: width),
                     EditorTool.Text);
@@ -405,8 +405,8 @@ L.T("Counter", "Счётчик")
                 ReleaseMouseCapture();
                 break;
             case EditorTool.Magnifier:
-                var s = 28 * session.Scale;
-                var magnifier = session.Styled(new Shape.Magnifier(Box.Around(p, s), Box.Around(p, s * 2.6)));
+                var s = CanvasMetrics.MagnifierSource * session.Scale;
+                var magnifier = session.Styled(new Shape.Magnifier(Box.Around(p, s), Box.Around(p, s * CanvasMetrics.MagnifierZoom)));
                 session.Preview(before.Add(magnifier));
                 session.Selection = new HashSet<Guid> { magnifier.Id };
                 _gesture = new Gesture.Drawing(magnifier.Id, p, before, EditorTool.Magnifier);
@@ -421,7 +421,7 @@ L.T("Counter", "Счётчик")
     /// <summary>The selected annotation's handle under the pointer.</summary>
     (Guid Id, Handle Handle)? SelectedHandle(Pt p)
     {
-        var hit = Units(9);
+        var hit = Units(CanvasMetrics.HandleTolerance);
         foreach (var id in _session.Selection)
         {
             var a = _session.Document.Find(id);
@@ -469,7 +469,7 @@ L.T("Counter", "Счётчик")
             case Gesture.Moving m:
                 // A 3-unit dead zone keeps a click from nudging the marks. Once Moved is set, the
                 // move continues even if the pointer returns near the start.
-                if (!m.Moved && p.DistanceTo(m.Start) < Units(3)) break;
+                if (!m.Moved && p.DistanceTo(m.Start) < Units(CanvasMetrics.MoveThreshold)) break;
                 // Offsets are measured from the press point and applied to the document as it was
                 // at the press, so repeated moves never add up drift.
                 var (dx, dy) = (p.X - m.Start.X, p.Y - m.Start.Y);
@@ -525,12 +525,12 @@ L.T("Counter", "Счётчик")
     /// <summary>A gesture smaller than this is a click, not a drawing.</summary>
     static bool TooSmall(Annotation a) => a.Shape switch
     {
-        Shape.Arrow arrow => arrow.From.DistanceTo(arrow.To) < 4,
-        Shape.Line line => line.From.DistanceTo(line.To) < 4,
-        Shape.Rectangle rect => rect.Rect.W < 4 || rect.Rect.H < 4,
-        Shape.Ellipse ellipse => ellipse.Rect.W < 4 || ellipse.Rect.H < 4,
-        Shape.Redact redact => redact.Rect.W < 4 || redact.Rect.H < 4,
-        Shape.Spotlight spotlight => spotlight.Rect.W < 4 || spotlight.Rect.H < 4,
+        Shape.Arrow arrow => arrow.From.DistanceTo(arrow.To) < CanvasMetrics.MinimumSize,
+        Shape.Line line => line.From.DistanceTo(line.To) < CanvasMetrics.MinimumSize,
+        Shape.Rectangle rect => rect.Rect.W < CanvasMetrics.MinimumSize || rect.Rect.H < CanvasMetrics.MinimumSize,
+        Shape.Ellipse ellipse => ellipse.Rect.W < CanvasMetrics.MinimumSize || ellipse.Rect.H < CanvasMetrics.MinimumSize,
+        Shape.Redact redact => redact.Rect.W < CanvasMetrics.MinimumSize || redact.Rect.H < CanvasMetrics.MinimumSize,
+        Shape.Spotlight spotlight => spotlight.Rect.W < CanvasMetrics.MinimumSize || spotlight.Rect.H < CanvasMetrics.MinimumSize,
         _ => false,
     };
 
@@ -574,7 +574,7 @@ L.T("Counter", "Счётчик")
     bool IsOverMark(Pt p)
     {
         var session = _session;
-        if (session.Tool == EditorTool.Crop || Hit.Topmost(session.Document, p, Units(6)) is not { } topmost || !CanGrab(topmost, session.Tool)) return false;
+        if (session.Tool == EditorTool.Crop || Hit.Topmost(session.Document, p, Units(CanvasMetrics.HitTolerance)) is not { } topmost || !CanGrab(topmost, session.Tool)) return false;
         // Under the text tool a text mark keeps the text cursor instead of promising a move.
         return session.Tool != EditorTool.Text || topmost.Shape is not Shape.Text;
     }
@@ -659,7 +659,7 @@ L.T("Counter", "Счётчик")
                 session.Preview(session.ReplaceEdit(session.Document, found with { Kind = brush with { Points = points } }));
                 break;
             case Gesture.Piece piece0:
-                if (!piece0.Moved && p.DistanceTo(piece0.Start) < Units(3)) break;
+                if (!piece0.Moved && p.DistanceTo(piece0.Start) < Units(CanvasMetrics.MoveThreshold)) break;
                 // Picture pieces move by whole pixels, so an offset of 3.6 becomes 4.
                 var dx = Math.Round(p.X - piece0.Start.X);
                 var dy = Math.Round(p.Y - piece0.Start.Y);

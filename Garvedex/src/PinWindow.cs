@@ -14,10 +14,6 @@ namespace Garvedex;
 /// </summary>
 public sealed class PinWindow : Window
 {
-    const int GwlExStyle = -20;
-    const int WsExTransparent = 0x20;
-    const int WsExLayered = 0x80000;
-
     readonly Image _image = new Image { Stretch = Stretch.Fill };
     readonly BitmapSource _source;
     double _zoom = 1;
@@ -136,13 +132,13 @@ public sealed class PinWindow : Window
     {
         _locked = locked;
         nint h = new WindowInteropHelper(this).Handle;
-        int es = Native.GetWindowLong(h, GwlExStyle);
+        int es = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
         // Transparent plus layered lets mouse input fall through to the windows below. Unlocking
         // clears only the transparent bit.
         es = locked
-            ? es | WsExTransparent | WsExLayered
-            : es & ~WsExTransparent;
-        Native.SetWindowLong(h, GwlExStyle, es);
+            ? es | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED
+            : es & ~Native.WS_EX_TRANSPARENT;
+        Native.SetWindowLong(h, Native.GWL_EXSTYLE, es);
         // A locked pin no longer takes clicks, so the toast points to the tray menu as the way
         // back.
         if (locked)

@@ -86,9 +86,9 @@ public sealed class VideoEditorWindow : Window
         // Keeps start at least 0.3 s before end, the same as VideoEdit.MinimumLength. Setting
         // Value again re-enters this handler, which then passes. With end 5.0, start dragged to
         // 4.9 snaps to 4.7.
-        _start.ValueChanged += (_, e) => { if (_start.Value > _end.Value - 0.3) _start.Value = Math.Max(_end.Value - 0.3, 0); _player.Position = TimeSpan.FromSeconds(_start.Value); UpdateTimes(); };
+        _start.ValueChanged += (_, e) => { if (_start.Value > _end.Value - VideoEdit.MinimumLength) _start.Value = Math.Max(_end.Value - VideoEdit.MinimumLength, 0); _player.Position = TimeSpan.FromSeconds(_start.Value); UpdateTimes(); };
         // The player seeks to whichever handle moved, so the cut frame shows.
-        _end.ValueChanged += (_, e) => { if (_end.Value < _start.Value + 0.3) _end.Value = Math.Min(_start.Value + 0.3, _duration); _player.Position = TimeSpan.FromSeconds(_end.Value); UpdateTimes(); };
+        _end.ValueChanged += (_, e) => { if (_end.Value < _start.Value + VideoEdit.MinimumLength) _end.Value = Math.Min(_start.Value + VideoEdit.MinimumLength, _duration); _player.Position = TimeSpan.FromSeconds(_end.Value); UpdateTimes(); };
         // Preview volume stops at 1; gain above that only affects the export.
         _gain.ValueChanged += (_, e) => _player.Volume = Math.Min(e.NewValue, 1);
         // Mute here is preview only; the export reads the box through CurrentEdit.

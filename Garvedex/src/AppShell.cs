@@ -421,8 +421,7 @@ public sealed class AppShell : ICardActions
 				// The rect is in desktop coordinates but the snapshot frame starts at its
 				// display's origin. For example, a display at X=1920 and rect.X=2000 crop from
 				// column 80 of that frame.
-				long cropX = (long)(rect.X - d.X), cropY = (long)(rect.Y - d.Y);
-				Frame frame = Images.Crop(area.Snapshot.Frame, (int)cropX, (int)cropY, (int)rect.W, (int)rect.H);
+				Frame frame = Images.Crop(area.Snapshot.Frame, (int)(rect.X - d.X), (int)(rect.Y - d.Y), (int)rect.W, (int)rect.H);
 				await Deliver(new Captured(Images.ToBitmap(frame), display.Scale, "area", app, window, DateTimeOffset.Now, rect));
 				break;
 		}

@@ -70,7 +70,7 @@ public sealed class AppUpdates
 	{
 		if (Client.IsDue && AppSettings.Current.OnboardingFinished && _window is null)
 		{
-			var remembered = Offer; var found = await Client.CheckAsync(); remembered.Remember(found);
+			Offer.Remember(await Client.CheckAsync());
 		}
 		// This runs even when no check was due, so a postponed update gets another chance every
 		// hour.

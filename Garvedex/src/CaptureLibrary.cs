@@ -479,14 +479,12 @@ public sealed class CaptureLibrary
         {
             try
             {
-                string text;
-                string title;
                 // The text is read first; when cloud naming is on, the cloud gets a small JPEG
                 // of the screenshot along with that text.
                 var frame = Images.ToFrame(image);
                 // Recognition runs on a worker thread.
-                text = await Task.Run(async () => TextRecognition.ClipboardText(await TextRecognition.Recognize(frame), keepLineBreaks: true));
-                title = null;
+                var text = await Task.Run(async () => TextRecognition.ClipboardText(await TextRecognition.Recognize(frame), keepLineBreaks: true));
+                string title = null;
 
                 if (cloud)
                 {
@@ -661,12 +659,11 @@ public sealed class CaptureLibrary
     public async Task<CaptureItem> Import(BitmapSource image, double scale, string name)
     {
         // The history file is PNG either way; the user's format applies when the copy is saved.
-        var save = image;
-        var bytes = await Task.Run(() => Images.Encode(save, ImageFormat.Png));
+        var bytes = await Task.Run(() => Images.Encode(image, ImageFormat.Png));
         // The date is the moment of import, and the mode is "import". No app or window is
         // recorded.
         var record = new CaptureRecord(Guid.NewGuid(), DateTimeOffset.Now, CaptureRecord.ImportMode,
-            save.PixelWidth, save.PixelHeight, scale)
+            image.PixelWidth, image.PixelHeight, scale)
             { SourceName = name };
         // Imports are not named by content, copied or saved; they only enter history and become
         // LastItem.

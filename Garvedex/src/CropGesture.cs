@@ -157,8 +157,8 @@ internal abstract record CropGesture
             case Handled g:
                 // Each frame resizes from the original rectangle rather than the last result, so
                 // small errors do not build up over a drag.
-                return ratio is { } w
-                    ? (this, Fitted(ResizeKeeping(g.Original, g.Handle, p, w), Anchor(g.Original, g.Handle), bounds))
+                return ratio is { } kept
+                    ? (this, Fitted(ResizeKeeping(g.Original, g.Handle, p, kept), Anchor(g.Original, g.Handle), bounds))
                     : (this, Handles.Resize(g.Original, g.Handle, p, square: false).Intersect(bounds) ?? g.Original);
 
             case Move g:

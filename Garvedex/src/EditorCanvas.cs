@@ -380,11 +380,7 @@ public sealed partial class EditorCanvas : FrameworkElement
             case EditorTool.Counter:
                 // A counter is committed in one click, with no drag and no preview.
                 var counter = session.Styled(new Shape.Counter(p, session.NextCounterNumber()));
-                session.Commit(before.Add(counter), 
-                    
-L.T("Counter", "Счётчик")
-                    
-                   , null);
+                session.Commit(before.Add(counter), L.T("Counter", "Счётчик"), null);
                 session.Selection = new HashSet<Guid> { counter.Id };
                 session.RedrawNeeded();
                 ReleaseMouseCapture();
@@ -649,8 +645,7 @@ L.T("Counter", "Счётчик")
         {
             case Gesture.Outlining o:
                 // The outline snaps to whole pixels and stays inside the picture.
-                var ROI = Constraints.Rect(o.Start, p, shift).Integral().Intersect(session.Document.PictureRect);
-                session.PictureSelection = ROI;
+                session.PictureSelection = Constraints.Rect(o.Start, p, shift).Integral().Intersect(session.Document.PictureRect);
                 session.RedrawNeeded();
                 break;
             case Gesture.Erasing erase when session.FindEdit(erase.Id) is { Kind: PixelEditKind.Brush brush } found:
@@ -774,11 +769,7 @@ L.T("Counter", "Счётчик")
             }
             // Committed against the document from before the typing, so creating or editing the
             // text is one step.
-            session.Commit(doc, 
-                
-L.T("Text", "Текст")
-                
-               , before);
+            session.Commit(doc, L.T("Text", "Текст"), before);
         };
     }
 
@@ -805,11 +796,7 @@ L.T("Text", "Текст")
             }
             else if (doc.PixelEdits.FirstOrDefault(e => e.Id == id) is { Kind: PixelEditKind.Text t } edit)
                 doc = session.ReplaceEdit(doc, edit with { Kind = new PixelEditKind.Text(t.Value with { String = typing.Text }) });
-            session.Commit(doc, 
-                
-L.T("Text", "Текст")
-                
-               , before);
+            session.Commit(doc, L.T("Text", "Текст"), before);
         };
     }
 

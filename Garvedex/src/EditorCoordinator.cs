@@ -44,8 +44,8 @@ public sealed class EditorCoordinator
         try
         {
             // Only the file read leaves the calling thread. Decoding and the toast stay on it.
-            var ribbon = await Task.Run(() => File.ReadAllBytes(item.HistoryPath));
-            image = Images.Load(ribbon);
+            var bytes = await Task.Run(() => File.ReadAllBytes(item.HistoryPath));
+            image = Images.Load(bytes);
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException)
         {

@@ -140,7 +140,7 @@ public sealed class EditorSession
         Document = doc;
         // Drops selected ids that no longer exist in the restored document.
         Selection = Selection.Where(id => doc.Find(id) is not null).ToHashSet();
-        if (SelectedEdit is { } id2 && doc.PixelEdits.All(x => x.Id != id2))
+        if (SelectedEdit is { } edit && doc.PixelEdits.All(x => x.Id != edit))
         {
             SelectedEdit = null;
         }
@@ -180,13 +180,12 @@ public sealed class EditorSession
         var effective = tool ?? Tool;
         var style = Styles.For(effective);
         // Line width scales with the image and is at least 1. Width 3 at scale 2 gives 6.
-        var annotation = new Annotation(Guid.NewGuid(), shape, style.Rgba, Math.Max(style.LineWidth * Scale, 1))
+        return new Annotation(Guid.NewGuid(), shape, style.Rgba, Math.Max(style.LineWidth * Scale, 1))
         {
             LineStyle = ToolStyles.HasPencil(effective) ? style.LineStyle : null,
             Smoothing = effective is EditorTool.Pencil or EditorTool.Highlighter ? style.Smoothing : null,
             Pointer = null,
         };
-        return annotation;
     }
 
     public double FontSize => Styles.For(EditorTool.Text).FontSize * Scale;

@@ -14,7 +14,7 @@ public sealed class HotkeyManager : IDisposable
 {
     // The rows of the table. The action's key is what the user's choice is saved under, so
     // do not rename those: saved choices would stop matching them.
-    public static readonly (AppAction Open, string En, string Ru, string Default)[] Table =
+    public static readonly (AppAction Action, string En, string Ru, string Default)[] Table =
     {
         (AppAction.CaptureFullscreen, "Capture screen",               "Снимок экрана",                "Ctrl+Shift+3"),
         (AppAction.CaptureArea,       "Capture area",                 "Снимок области",               "Ctrl+Shift+4"),
@@ -51,7 +51,7 @@ public sealed class HotkeyManager : IDisposable
     /// <summary>The chosen combination: the user's own, else the shipped default.</summary>
     public static string KeysFor(AppAction action)
         => AppSettings.Current.Hotkeys.TryGetValue(action.ToString(), out var keys) ? keys
-           : Table.First(t => t.Open == action).Default;
+           : Table.First(t => t.Action == action).Default;
 
     /// <summary>
     /// Register every action that has a combination. Returns the ones that could not be

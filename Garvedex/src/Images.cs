@@ -76,11 +76,10 @@ public static class Images
     /// <summary>Encode choosing the format from a file extension.</summary>
     public static byte[] EncodeForPath(BitmapSource image, string path, double quality)
     {
-        BitmapSource source = image;
         // Lowercasing lets ".JPG" match. Any other extension, or none, gets PNG.
         string ext = Path.GetExtension(path).ToLowerInvariant();
         bool jpeg = ext is ".jpg" or ".jpeg";
-        return Encode(source, jpeg ? ImageFormat.Jpeg : ImageFormat.Png, quality);
+        return Encode(image, jpeg ? ImageFormat.Jpeg : ImageFormat.Png, quality);
     }
 
     public static byte[] Png(Frame f) => Encode(ToBitmap(f), ImageFormat.Png, 1);

@@ -95,11 +95,11 @@ internal static class MarkDrawing
 		var bend = s.Control ?? s.From;
 		var shaft = ShapePaths.ShaftEnd(s.To, bend, w);
 		var g = new StreamGeometry();
-		using (var g2 = g.Open())
+		using (var ctx = g.Open())
 		{
-			g2.BeginFigure(Wpf.P(s.From), false, false);
-			if (s.Control is { } curve) g2.QuadraticBezierTo(Wpf.P(curve), Wpf.P(shaft), isStroked: true, isSmoothJoin: true);
-			else g2.LineTo(Wpf.P(shaft), isStroked: true, isSmoothJoin: true);
+			ctx.BeginFigure(Wpf.P(s.From), false, false);
+			if (s.Control is { } curve) ctx.QuadraticBezierTo(Wpf.P(curve), Wpf.P(shaft), isStroked: true, isSmoothJoin: true);
+			else ctx.LineTo(Wpf.P(shaft), isStroked: true, isSmoothJoin: true);
 		}
 		g.Freeze();
 		dc.DrawGeometry(null, LinePen(a), g);

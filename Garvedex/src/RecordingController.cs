@@ -178,12 +178,10 @@ public sealed class RecordingController
         var options = new ScreenStream.Options(s.RecordFps, scale, s.RecordCursor,
             s.RecordSystemAudio, s.RecordMicrophone);
 
-        // Building it is slow, so it does not run on the UI thread.
-        ScreenStream? stream = null;
-
         Log.Info("Recording: creating the stream");
 
-        stream = await Task.Run<ScreenStream>(() => target switch
+        // Building it is slow, so it does not run on the UI thread.
+        var stream = await Task.Run<ScreenStream>(() => target switch
         {
             RecordTarget.OneWindow w => ScreenStream.ForWindow(w.Window.Handle, file, options),
             RecordTarget.Area a => ScreenStream.ForArea(a.Display,

@@ -32,7 +32,7 @@ public static class ScreenCapture
 	{
 		var space = Screens.FrameOf(hwnd);
 		// Null when the window's rectangle can't be read or the app has no frame for it.
-		if (!GetWindowRectSafe(hwnd, out var r) || space.IsEmpty) return null;
+		if (!GetWindowRect(hwnd, out var r) || space.IsEmpty) return null;
 		int w = r.Width, h = r.Height;
 		if (w <= 0 || h <= 0) return null;
 		// The flag asks for everything the window draws, including content the default leaves out.
@@ -51,7 +51,6 @@ public static class ScreenCapture
 	}
 
 	[DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out RECT rect);
-	static bool GetWindowRectSafe(nint hwnd, out RECT rect) => GetWindowRect(hwnd, out rect);
 
 	// Drawn into a top-down 32-bit picture of its own, then read back with every pixel made opaque.
 	static Frame Into(nint reference, int w, int h, Action<nint> draw)

@@ -21,12 +21,12 @@ namespace Garvedex
         /// <summary>
         /// StorageFile needs an absolute path, so relative paths are resolved first.
         /// </summary>
-        static async Task<StorageFile> File_(string path) => await StorageFile.GetFileFromPathAsync(System.IO.Path.GetFullPath(path));
+        static async Task<StorageFile> FileAt(string path) => await StorageFile.GetFileFromPathAsync(System.IO.Path.GetFullPath(path));
 
         /// <summary>Duration and frame size of a video.</summary>
         public static async Task<(double Seconds, int Width, int Height)> Probe(string path)
         {
-            var file = await File_(path);
+            var file = await FileAt(path);
             var properties = await file.Properties.GetVideoPropertiesAsync();
             return (properties.Duration.TotalSeconds, (int)properties.Width, (int)properties.Height);
         }
@@ -34,7 +34,7 @@ namespace Garvedex
         static async Task<MediaComposition> Composition(string path)
         {
             var composition = new MediaComposition();
-            composition.Clips.Add(await MediaClip.CreateFromFileAsync(await File_(path)));
+            composition.Clips.Add(await MediaClip.CreateFromFileAsync(await FileAt(path)));
             return composition;
         }
 
@@ -92,7 +92,7 @@ namespace Garvedex
         public static async Task Export(string source, string target, VideoEdit edit, VideoCompress compress = VideoCompress.Original, IProgress<double> progress = null)
         {
             var (duration, width, height) = await Probe(source);
-            var file = await File_(source);
+            var file = await FileAt(source);
             var clip = await MediaClip.CreateFromFileAsync(file);
             clip.TrimTimeFromStart = TimeSpan.FromSeconds(Math.Clamp(edit.Start, 0, duration));
             // TrimTimeFromEnd counts back from the end. An End past the duration clamps to no
@@ -122,7 +122,7 @@ namespace Garvedex
             // GetFileFromPathAsync only opens a file that already exists, so an empty one is
             // created first.
             await System.IO.File.WriteAllBytesAsync(intermediate, []); // it overwrites what is there
-            var output = await File_(intermediate);
+            var output = await FileAt(intermediate);
 
             var operation = composition.RenderToFileAsync(output, MediaTrimmingPreference.Precise, profile);
             // The render reports 0–100, and the caller receives 0–1.

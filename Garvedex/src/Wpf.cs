@@ -30,7 +30,7 @@ static class Wpf
     /// Negative sizes are clamped to zero because Rect rejects them.
     /// </summary>
     public static Rect R(Box b) => new(b.X, b.Y, Math.Max(b.W, 0), Math.Max(b.H, 0));
-    public static Box B2(Rect r) => new(r.X, r.Y, r.Width, r.Height);
+    public static Box Box(Rect r) => new(r.X, r.Y, r.Width, r.Height);
 
     public static Pen Pen(Rgba c, Double width, Boolean round = true, DashStyle? dash = null)
     {

@@ -28,17 +28,17 @@ public static class ErrorReports
     {
         _allowed = allowed;
         _isSituation = isSituation ?? (_ => false);
-        SentrySdk.Init(build =>
+        SentrySdk.Init(options =>
         {
-            build.Dsn = dsn;
-            build.Release = release;
-            build.AutoSessionTracking = false;
-            build.SendDefaultPii = false;
-            build.IsGlobalModeEnabled = true;
+            options.Dsn = dsn;
+            options.Release = release;
+            options.AutoSessionTracking = false;
+            options.SendDefaultPii = false;
+            options.IsGlobalModeEnabled = true;
             // Sentry fills the server name with the machine's own name by default.
-            build.ServerName = "";
-            if (cacheFolder is not null) build.CacheDirectoryPath = cacheFolder;
-            build.SetBeforeSend(evt =>
+            options.ServerName = "";
+            if (cacheFolder is not null) options.CacheDirectoryPath = cacheFolder;
+            options.SetBeforeSend(evt =>
             {
                 // Consent is checked again when the event is sent, and returning null drops the
                 // event.

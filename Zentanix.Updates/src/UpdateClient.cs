@@ -23,7 +23,7 @@ public sealed class UpdateClient
     const long Day = 24L * 60 * 60 * 1000;
     const int Attempts = 5;
     const int UnpackedShare = 5;
-    const long FeedLimit = 5L << 20;
+    const long FeedLimit = UpdateFeed.MaxBytes;
 
     /// <summary>
     /// The public keys that are trusted to sign an update.
